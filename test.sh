@@ -1,0 +1,53 @@
+#!/usr/bin/env bash
+# The project's test command: installs what is missing, builds the solution, starts the services
+# the tests use on loopback, runs the xunit tests under Mono and prints "N passed, N failed".
+set -u
+cd "$(dirname "$0")"
+root=$(pwd)
+
+need=()
+command -v mono >/dev/null || need+=(mono-complete)
+command -v Xvfb >/dev/null || need+=(xvfb xauth)
+[ -e /usr/lib/libgdiplus.so ] || [ -e /usr/lib/libgdiplus.so.0 ] || ls /usr/lib/*/libgdiplus.so* >/dev/null 2>&1 || need+=(libgdiplus)
+ls -d /usr/lib/postgresql/*/bin >/dev/null 2>&1 || need+=(postgresql)
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null || exit 1
+fi
+
+dotnet build Evmeria.slnx -v q -nologo || { echo "0 passed, 1 failed"; exit 1; }
+
+scratch=$(mktemp -d /tmp/evmeria-test.XXXXXX)
+pids=()
+cleanup() { for p in "${pids[@]}"; do kill "$p" 2>/dev/null; done; [ -n "${pgdata:-}" ] && runuser -u postgres -- "$pgbin/pg_ctl" -D "$pgdata" -m fast stop >/dev/null 2>&1; rm -rf "$scratch"; }
+trap cleanup EXIT
+
+# PostgreSQL on localhost:5432, superuser postgres with the password 001 uses; reused if one runs.
+pgbin=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -1)
+if ! (exec 3<>/dev/tcp/127.0.0.1/5432) 2>/dev/null; then
+  pgdata="$scratch/pgdata"
+  mkdir -p "$pgdata" && chown postgres "$scratch" "$pgdata"
+  printf '%s\n' '<postgres-password>' > "$scratch/pwfile" && chown postgres "$scratch/pwfile"
+  runuser -u postgres -- "$pgbin/initdb" -D "$pgdata" -U postgres --pwfile="$scratch/pwfile" --auth-local=trust --auth-host=scram-sha-256 >/dev/null || exit 1
+  runuser -u postgres -- "$pgbin/pg_ctl" -D "$pgdata" -w -l "$scratch/pg.log" -o "-c listen_addresses=localhost -c port=5432 -c unix_socket_directories=$scratch" start >/dev/null || { cat "$scratch/pg.log"; exit 1; }
+fi
+export EVM_PG="Host=127.0.0.1;Port=5432;Username=postgres;Password=<postgres-password>"
+
+# Windows Forms tests need a display.
+if [ -z "${DISPLAY:-}" ]; then
+  Xvfb :97 -screen 0 1280x1024x24 >/dev/null 2>&1 & pids+=($!)
+  export DISPLAY=:97
+fi
+
+runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+mono "$runner" Tests/bin/Debug/net48/Tests.dll -parallel none -noshadow -xml "$scratch/results.xml" "$@"
+python3 - "$scratch/results.xml" <<'PY'
+import sys, xml.etree.ElementTree as ET
+try:
+    a = ET.parse(sys.argv[1]).getroot().findall('assembly')
+except Exception:
+    a = []
+p = sum(int(x.get('passed', 0)) for x in a)
+f = sum(int(x.get('failed', 0)) + int(x.get('errors', 0)) for x in a) if a else 1
+print(f'{p} passed, {f} failed')
+sys.exit(1 if f or not p else 0)
+PY
