@@ -34,8 +34,9 @@ export EVM_PG="Host=127.0.0.1;Port=5432;Username=postgres;Password=<postgres-pas
 
 # Windows Forms tests need a display.
 if [ -z "${DISPLAY:-}" ]; then
-  Xvfb :97 -screen 0 1280x1024x24 >/dev/null 2>&1 & pids+=($!)
-  export DISPLAY=:97
+  d=$((100 + $$ % 800))
+  Xvfb :$d -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & pids+=($!)
+  export DISPLAY=:$d
 fi
 
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
