@@ -294,11 +294,8 @@ namespace CalneLia
 
                         // This is a reachability check only. Every outcome is logged as success,
                         // so an unreachable host never fails the run.
-                        List<string> emisIPs = new List<string>();
-                        emisIPs.Add("10.207.118.98"); //test
-                        emisIPs.Add("10.207.118.237");//upload 
-                        emisIPs.Add("10.207.118.187");//upload 
-                        emisIPs.Add("10.207.118.99"); //live
+                        // The EmisIPs setting lists the test, upload, upload and live addresses.
+                        List<string> emisIPs = Properties.Settings.Default.EmisIPs.Cast<string>().ToList();
                         telnetIPs(emisIPs, 22);
 
                         //EMIS
@@ -388,7 +385,7 @@ namespace CalneLia
                     Logging("WebService result", "WAIT: Will try to connect again in 30 seconds", true);
                     System.Threading.Thread.Sleep(30000);
                     Logging("WebService result", numberOfRetries - 1 + " attempt(s) remaining", true);
-                    WebServiceResult(NatCode, ClinSysID, InstallerVersion, returnMessage, numberOfRetries - 1, Result);
+                    WebServiceResult(NatCode, ClinSysID, InstallerVersion, InstallMessage, numberOfRetries - 1, Result);
                 }
 
             }
@@ -437,7 +434,7 @@ namespace CalneLia
                     Logging("WebServiceN3 result", "WAIT: Will try to connect again in 30 seconds", true);
                     System.Threading.Thread.Sleep(30000);
                     Logging("WebServiceN3 result", numberOfRetries - 1 + " attempt(s) remaining", true);
-                    WebServiceResultN3(NatCode, ClinSysID, InstallerVersion, returnMessage, numberOfRetries - 1, Result);
+                    WebServiceResultN3(NatCode, ClinSysID, InstallerVersion, InstallMessage, numberOfRetries - 1, Result);
                 }
 
 
@@ -939,12 +936,12 @@ namespace CalneLia
                     if (Directory.Exists(outputDirTMP))
                     {
                         Logging("outputDirTMP", "Directory already exists: " + outputDirTMP, true);
-                        folderPermissions(outputDir, "EDTDirPermTMP");
+                        folderPermissions(outputDirTMP, "EDTDirPermTMP");
                     }
                     else
                     {
                         Directory.CreateDirectory(outputDirTMP);
-                        folderPermissions(outputDir, "EDTDirPermTMP");
+                        folderPermissions(outputDirTMP, "EDTDirPermTMP");
                     }
 
                     //remove old TMP file first to avoid clash with same named, different version files
@@ -3050,7 +3047,7 @@ namespace CalneLia
                 // Enable TCP Protocol globally and per IPs (SQL2005 needs setting per IPs)
                 serverProtocol.Get();
                 Logging("EnableSqlServerTcp", "serverProtocol.Get() complete", true);
-                foreach (var instance in serverProtocol.GetInstances())
+                foreach (ManagementObject instance in serverProtocol.GetInstances())
                 {
                     instance.Get();
                     if (((string)instance.GetPropertyValue("ProtocolName") == "Tcp")
@@ -3077,7 +3074,7 @@ namespace CalneLia
                 uint StateStopped = 1;
                 // Matches the SQL Server engine entry whose ServiceName equals the instance. It is
                 // stopped only when not already stopped, then always started.
-                foreach (var service in serverService.GetInstances())
+                foreach (ManagementObject service in serverService.GetInstances())
                 {
                     if ((uint)service.GetPropertyValue("SqlServiceType") == ServiceType_SQLServer
                         && (string)service.GetPropertyValue("ServiceName") == instanceName)
@@ -3650,7 +3647,7 @@ namespace CalneLia
                 Logging("Version running", Application.ProductVersion, true);
 
                 WebClient client = new WebClient();
-                var fileBytes = client.DownloadData("http://www.im-services.example/EvmeriaIMWebsite/Installers/CalneLia.txt");
+                var fileBytes = client.DownloadData(Properties.Settings.Default.VersionUrl);
                 var serverVersion = Encoding.UTF8.GetString(fileBytes);
 
 
