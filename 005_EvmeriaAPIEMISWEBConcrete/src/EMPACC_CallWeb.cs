@@ -131,7 +131,8 @@ namespace Evmeria.API.EMIS.WEB.Concrete
 
 		void Evmeria.API.AllSystem.Common.IEMPACC_Call.Dispose()
 		{
-			// This resolves to the public Dispose(), so it logs out and releases the COM object.
+			// This resolves to the public Dispose(), so it logs out and releases the COM object
+			// (if it is one).
 			this.Dispose();
 		}
 
@@ -144,9 +145,9 @@ namespace Evmeria.API.EMIS.WEB.Concrete
 
 		void Evmeria.API.AllSystem.Common.IEMPACC_Call.EMLogout()
 		{
-			// This calls the COM Logout directly, so m_loggedIn is left as it was. EMLogout is the
-			// member that also clears it.
-			this.Logout();
+			// This resolves to the public EMLogout, which clears m_loggedIn and then calls the COM
+			// Logout.
+			this.EMLogout();
 		}
 
 		string Evmeria.API.AllSystem.Common.IEMPACC_Call.ErrorMessage
@@ -474,9 +475,10 @@ namespace Evmeria.API.EMIS.WEB.Concrete
 				if (disposing)
 				{
 					// Logout must run before the release, because it is a call on this same COM
-					// object. After the release, base calls on this instance fail.
+					// object. After the release, base calls on this instance fail. Only a COM
+					// object can be released; for any other base the release is skipped.
 					this.Logout();
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(this);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(this)) System.Runtime.InteropServices.Marshal.ReleaseComObject(this);
 				}
 			}
 

@@ -31,7 +31,7 @@ namespace Evmeria.API.EMIS.Common
             object patientDemographics = null, retMsg = null, error = null;
             if (Login())
             {
-                m_emPACC.GetPatientDemographics(m_emPACC.SessionID, patNumber, ref patientDemographics, ref retMsg, ref error);
+                m_emPACC.GetPatientDemographics(m_emPACC.SessionID, patNumber, out patientDemographics, out retMsg, out error);
                 // Convert.ToInt32(null) is 0, so an error value the call never set counts as
                 // failure. Any code other than 1 returns null here without throwing.
                 if (Convert.ToInt32(error) == 1)
@@ -53,7 +53,7 @@ namespace Evmeria.API.EMIS.Common
             object changedPatient = null, retMsg = null, error = null;
             if (Login())
             {                  //dd/MM/yyyy HH:mm
-                m_emPACC.GetChangedPatients(m_emPACC.SessionID, since.ToString("dd/MM/yyyy HH:mm"), ref changedPatient, ref retMsg, ref error);
+                m_emPACC.GetChangedPatients(m_emPACC.SessionID, since.ToString("dd/MM/yyyy HH:mm"), out changedPatient, out retMsg, out error);
                 if (Convert.ToInt32(error) == 1)
                 {
                     if (changedPatient != null)
@@ -73,7 +73,7 @@ namespace Evmeria.API.EMIS.Common
             object patientCodedRecord = null, retMsg = null, error = null;
             if (Login())
             {
-                m_emPACC.GetCodedRecord(m_emPACC.SessionID, patNumber, ref patientCodedRecord, ref retMsg, ref error);
+                m_emPACC.GetCodedRecord(m_emPACC.SessionID, patNumber, out patientCodedRecord, out retMsg, out error);
                 if (Convert.ToInt32(error) == 1)
                 {
                     if (patientCodedRecord != null)
@@ -93,7 +93,7 @@ namespace Evmeria.API.EMIS.Common
             object patientEvents = null, retMsg = null, error = null;
             if (Login())
             {
-                m_emPACC.GetEvents(m_emPACC.SessionID, patNumber, 0, ref patientEvents, ref retMsg, ref error);
+                m_emPACC.GetEvents(m_emPACC.SessionID, patNumber, 0, out patientEvents, out retMsg, out error);
                 if (Convert.ToInt32(error) == 1)
                 {
                     if (patientEvents != null)
@@ -113,7 +113,7 @@ namespace Evmeria.API.EMIS.Common
             object patientBattery = null, retMsg = null, error = null;
             if (Login())
             {
-                m_emPACC.GetMedicationIssues(m_emPACC.SessionID, patNumber, 365, ref patientBattery, ref retMsg, ref error);
+                m_emPACC.GetMedicationIssues(m_emPACC.SessionID, patNumber, 365, out patientBattery, out retMsg, out error);
                 if (Convert.ToInt32(error) == 1)
                 {
                     if (patientBattery != null)
@@ -133,7 +133,7 @@ namespace Evmeria.API.EMIS.Common
             object patientMedical = null, retMsg = null, error = null;
             if (Login())
             {
-                m_emPACC.GetChangedPatientsMR(m_emPACC.SessionID, since.ToString("dd/MM/yyyy HH:mm"), ref patientMedical, ref retMsg, ref error);
+                m_emPACC.GetChangedPatientsMR(m_emPACC.SessionID, since.ToString("dd/MM/yyyy HH:mm"), out patientMedical, out retMsg, out error);
                 if (Convert.ToInt32(error) == 1)
                 {
                     if (patientMedical != null)
@@ -195,7 +195,7 @@ namespace Evmeria.API.EMIS.Common
             object organisationDetails = null, retMsg = null, error = null;
             if (Login())
             {
-                m_emPACC.GetOrganisation(m_emPACC.SessionID, ref organisationDetails, ref retMsg, ref error);
+                m_emPACC.GetOrganisation(m_emPACC.SessionID, out organisationDetails, out retMsg, out error);
 
                 if (Convert.ToInt32(error) == 1)
                 {
@@ -216,7 +216,7 @@ namespace Evmeria.API.EMIS.Common
             object mRecord = null, retMsg = null, error = null;
             if (Login())
             {
-                m_emPACC.GetMedicalRecord(m_emPACC.SessionID, patNumber, ref mRecord, ref retMsg, ref error);
+                m_emPACC.GetMedicalRecord(m_emPACC.SessionID, patNumber, out mRecord, out retMsg, out error);
                 if (Convert.ToInt32(error) == 1)
                 {
                     if (mRecord != null)
@@ -260,7 +260,7 @@ namespace Evmeria.API.EMIS.Common
             {
                 // Dates are date-only and formatted with the invariant culture, so the separator
                 // is always "/". The patient number is sent as a string.
-                m_emPACC.GetPatientAppointments(m_emPACC.SessionID, patNumber.ToString(), from.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), to.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), ref appointmentSummary, ref retMsg, ref error);
+                m_emPACC.GetPatientAppointments(m_emPACC.SessionID, patNumber.ToString(), from.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), to.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), out appointmentSummary, out retMsg, out error);
                 if (Convert.ToInt32(error) == 1)
                 {
                     if (appointmentSummary != null)
@@ -308,7 +308,7 @@ namespace Evmeria.API.EMIS.Common
             if (Login())
             {
 
-                m_emPACC.GetPatientSequence(m_emPACC.SessionID, startId, numberOfPatients, ref organisationDetails, ref retMsg, ref error);
+                m_emPACC.GetPatientSequence(m_emPACC.SessionID, startId, numberOfPatients, out organisationDetails, out retMsg, out error);
 
                 if (Convert.ToInt32(error) == 1)
                 {
