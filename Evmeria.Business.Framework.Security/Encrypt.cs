@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -7,26 +6,23 @@ namespace Evmeria.Business.Framework.Security
 {
     public static class Encrypt
     {
-        private static readonly byte[] Salt = Encoding.ASCII.GetBytes("o6806642kbM7c5");
+        private static readonly byte[] salt = Encoding.ASCII.GetBytes("Lornelin.IM1.Salt");
 
-        /// <summary>
-        /// Decrypts base64 text of [16-byte IV][AES-256-CBC ciphertext] with a key derived from
-        /// the key string (PBKDF2, fixed salt).
-        /// </summary>
+        // Same form as BaseControl's DecryptStringAES: base64 of [16-byte IV][AES-256-CBC, PKCS7
+        // ciphertext of the UTF-8 text]; the key is 32 bytes of Rfc2898DeriveBytes(key, salt above,
+        // 1000 iterations).
         public static string DecryptStringForThisMachineOnlyAES(string cipherText, string key)
         {
             byte[] data = Convert.FromBase64String(cipherText);
-            using (var derive = new Rfc2898DeriveBytes(key, Salt))
-            using (var aes = new RijndaelManaged())
+            using (Aes aes = Aes.Create())
             {
-                aes.Key = derive.GetBytes(32);
+                aes.Key = new Rfc2898DeriveBytes(key, salt, 1000).GetBytes(32);
                 byte[] iv = new byte[16];
                 Array.Copy(data, iv, 16);
                 aes.IV = iv;
-                using (var decryptor = aes.CreateDecryptor())
-                using (var reader = new StreamReader(new CryptoStream(new MemoryStream(data, 16, data.Length - 16), decryptor, CryptoStreamMode.Read)))
+                using (ICryptoTransform decryptor = aes.CreateDecryptor())
                 {
-                    return reader.ReadToEnd();
+                    return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 16, data.Length - 16));
                 }
             }
         }
