@@ -13,8 +13,9 @@ namespace Examples
             {
                 case "service": ServiceExample.Run(rest); return 0;
                 case "openhr": OpenHRExample.Run(rest); return 0;
+                case "acs": AcsExample.Run(rest); return 0;
             }
-            Console.WriteLine("usage: Examples.exe service|openhr [arguments]");
+            Console.WriteLine("usage: Examples.exe service|openhr|acs [arguments]");
             return 1;
         }
     }
