@@ -13,9 +13,10 @@ namespace Examples
             {
                 case "service": ServiceExample.Run(rest); return 0;
                 case "openhr": OpenHRExample.Run(rest); return 0;
+                case "acs": AcsExample.Run(rest); return 0;
                 case "emisweb": EmisWebExample.Run(rest); return 0;
             }
-            Console.WriteLine("usage: Examples.exe service|openhr|emisweb [arguments]");
+            Console.WriteLine("usage: Examples.exe service|openhr|acs|emisweb [arguments]");
             return 1;
         }
     }
