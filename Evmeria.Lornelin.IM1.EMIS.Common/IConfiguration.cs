@@ -1,0 +1,15 @@
+namespace Evmeria.Lornelin.IM1.EMIS.Common
+{
+    /// <summary>What the EMIS decryption and bulk loader read from the EMIS controller's configuration.</summary>
+    public interface IConfiguration
+    {
+        string GpgPrivateKeyPath { get; }
+        string AgreementGUID { get; }
+        string GpgExePath { get; }
+        string PassPhrase { get; }
+        string LocalExtractionDirectory { get; }
+        int BulkLoadBlocks { get; set; }
+        string BulkLoadConnectionString { get; }
+        string BulkLoadDatabasePassword { get; }
+    }
+}
