@@ -113,6 +113,7 @@ namespace WindowsShutdownDetection
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "RECONSIDER SHUTTING DOWN - Evmeria IM software shutdown detected";
             this.Load += new System.EventHandler(this.Form1_Load);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
             ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
             this.ResumeLayout(false);
         }

@@ -238,13 +238,13 @@ namespace WindowsShutdownDetection
             catch { }
             try
             {
-                if (System.IO.File.Exists(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup) + Path.DirectorySeparatorChar + Application.ProductName + ".exe"))
+                if (System.IO.File.Exists(Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), Application.ProductName + ".exe")))
                 {
-                    System.IO.File.Delete(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup) + Path.DirectorySeparatorChar + Application.ProductName + ".exe");
+                    System.IO.File.Delete(Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), Application.ProductName + ".exe"));
                 }
             }
             catch { }
-            string linkPath = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup) + Path.DirectorySeparatorChar + Application.ProductName + "_StartUp.lnk";
+            string linkPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), Application.ProductName + "_StartUp.lnk");
             // An existing startup shortcut is kept as it is; only a missing one is created.
             if (!System.IO.File.Exists(linkPath))
             {
@@ -269,7 +269,7 @@ namespace WindowsShutdownDetection
                     // Starts the fresh _StartUp copy through the shortcut, after clearing the flag
                     // so that copy does not exit on its first tick. endupdate then ends this
                     // process.
-                    System.Diagnostics.Process.Start(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup) + Path.DirectorySeparatorChar + Application.ProductName + "_StartUp.lnk");
+                    System.Diagnostics.Process.Start(Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), Application.ProductName + "_StartUp.lnk"));
                 }
             }
             catch { }
