@@ -15,8 +15,7 @@ namespace IMKeyDelivery
 {
     public static class Service
     {
-        public const string Namespace = "http://tempuri.org/";
-        static readonly XNamespace ns = Namespace, soap = "http://schemas.xmlsoap.org/soap/envelope/";
+        static readonly XNamespace ns = "http://tempuri.org/", soap = "http://schemas.xmlsoap.org/soap/envelope/";
         static readonly Dictionary<string, Func<XElement, object>> Operations = new Dictionary<string, Func<XElement, object>>
         {
             { "ReportInstallResult", r => "Report received: " + Arg(r, "natCode") + ", system " + Arg(r, "clinSysID") + ", " + Arg(r, "installerVersion") + ", result " + Arg(r, "result") + ", " + Arg(r, "installMessage") },
@@ -57,7 +56,7 @@ namespace IMKeyDelivery
                 File.AppendAllText(record, name + "\t" + string.Join("\t", request.Elements().Select(a => ((string)a).Replace("\r", "").Replace("\n", "\\n"))) + Environment.NewLine);
             var answer = new XDocument(new XElement(soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", soap),
                 new XElement(soap + "Body", new XElement(ns + (name + "Response"), new XElement(ns + (name + "Result"), Operations[name](request))))));
-            byte[] body = Encoding.UTF8.GetBytes(answer.Declaration + answer.ToString(SaveOptions.DisableFormatting));
+            byte[] body = Encoding.UTF8.GetBytes(answer.ToString(SaveOptions.DisableFormatting));
             context.Response.ContentType = "text/xml; charset=utf-8";
             context.Response.ContentLength64 = body.Length;
             context.Response.OutputStream.Write(body, 0, body.Length);

@@ -1,21 +1,12 @@
 namespace WindowsShutdownDetection.IMKeyDeliveryService {
-    
-    
     [System.Web.Services.WebServiceBindingAttribute(Name="IMKeyDeliveryServiceSoap", Namespace="http://tempuri.org/")]
     public partial class IMKeyDeliveryService : System.Web.Services.Protocols.SoapHttpClientProtocol {
-        
         public IMKeyDeliveryService() {
             this.Url = global::WindowsShutdownDetection.Properties.Settings.Default.WindowsShutdownDetection_IMKeyDeliveryService_IMKeyDeliveryService;
         }
-        
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ReportInstallResult", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         public string ReportInstallResult(string natCode, int clinSysID, string installerVersion, bool result, string installMessage) {
-            object[] results = this.Invoke("ReportInstallResult", new object[] {
-                        natCode,
-                        clinSysID,
-                        installerVersion,
-                        result,
-                        installMessage});
+            object[] results = this.Invoke("ReportInstallResult", new object[] { natCode, clinSysID, installerVersion, result, installMessage });
             return ((string)(results[0]));
         }
     }
