@@ -41,7 +41,7 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-mono "$runner" Tests/bin/Debug/net48/Tests.dll -parallel none -noshadow -xml "$scratch/results.xml" "$@"
+mono "$runner" "$root/Tests/bin/Debug/net48/Tests.dll" -parallel none -noshadow -xml "$scratch/results.xml" "$@"
 python3 - "$scratch/results.xml" <<'PY'
 import sys, xml.etree.ElementTree as ET
 try:
