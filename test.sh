@@ -32,6 +32,13 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/5432) 2>/dev/null; then
 fi
 export EVM_PG="Host=127.0.0.1;Port=5432;Username=postgres;Password=<postgres-password>"
 
+# SQL Server stand-in on 127.0.0.1:14330 (and SQL Browser on UDP 1434) over that PostgreSQL; reused if one runs.
+if ! (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null; then
+  mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe 14330 "$EVM_PG" >"$scratch/sqlserver.log" 2>&1 & pids+=($!)
+  for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null && break; sleep 0.1; done
+fi
+export EVM_SQL="Server=127.0.0.1,14330;User Id=sa;Password=<sa-password>"
+
 # Windows Forms tests need a display.
 if [ -z "${DISPLAY:-}" ]; then
   d=$((100 + $$ % 800))
