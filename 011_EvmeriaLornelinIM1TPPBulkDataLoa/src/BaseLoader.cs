@@ -104,7 +104,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                             LogWriter.Log(string.Format("Processing file {0}", reportName), logSrc, EventLogEntryType.Information);
                             
                             string FileName = Path.GetFileName(reportName);
-                            string PathToManifest = okFolder + @"\SRManifest.csv";
+                            string PathToManifest = Path.Combine(okFolder, "SRManifest.csv");
                             string tableName = Path.GetFileNameWithoutExtension(FileName);
                             using (StreamReader inputFile = new StreamReader(PathToManifest))
                             {
@@ -215,7 +215,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                 string[] directories = Directory.GetDirectories(path, "*.*", SearchOption.AllDirectories);
                 foreach (var folder in directories)
                 {
-                    bool manifestFile = File.Exists(folder + @"\" + "SRManifest.csv");
+                    bool manifestFile = File.Exists(Path.Combine(folder, "SRManifest.csv"));
                     if (manifestFile)
                     {
                         list.Add(folder);
@@ -239,7 +239,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
             path = StrategicReportDir + PracticeCode;
             
             LogWriter.Log("Looking for latest files in " + path, logSrc, EventLogEntryType.Information);
-            var manifestFile2 = File.Exists(path + @"\" + "SRManifest.csv");
+            var manifestFile2 = File.Exists(Path.Combine(path, "SRManifest.csv"));
             if (manifestFile2)
             {
                 LogWriter.Log("Found folder, looking for SRManifest.csv", logSrc, EventLogEntryType.Information);
@@ -387,13 +387,13 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
 
                     // Today's dated folder is always created, even when the file goes into a
                     // folder named after its source.
-                    var dir = new DirectoryInfo(ArchiveReportDir + @"\" + title);
-                    if (!Directory.Exists(ArchiveReportDir + "\\" + dir.Name))
-                        Directory.CreateDirectory(ArchiveReportDir + "\\" + dir.Name);
-                    if (!Directory.Exists(ArchiveReportDir + "\\" + ProcessedFolderName))
-                        Directory.CreateDirectory(ArchiveReportDir + "\\" + ProcessedFolderName);
+                    var dir = new DirectoryInfo(Path.Combine(ArchiveReportDir, title));
+                    if (!Directory.Exists(Path.Combine(ArchiveReportDir, dir.Name)))
+                        Directory.CreateDirectory(Path.Combine(ArchiveReportDir, dir.Name));
+                    if (!Directory.Exists(Path.Combine(ArchiveReportDir, ProcessedFolderName)))
+                        Directory.CreateDirectory(Path.Combine(ArchiveReportDir, ProcessedFolderName));
 
-                    var des = ArchiveReportDir + @"\" + ProcessedFolderName + @"\" + ReportName;
+                    var des = Path.Combine(ArchiveReportDir, ProcessedFolderName, ReportName);
                     // File.Move does not overwrite, so an earlier copy at the destination is
                     // removed first.
                     if (File.Exists(des))
@@ -442,12 +442,12 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                         ProcessedFolderName = title;
                     }
 
-                    var dir = new DirectoryInfo(ArchiveReportDir + @"\" + ProcessedFolderName);
-                    if (!Directory.Exists(ArchiveReportDir + "\\" + dir.Name))
-                        Directory.CreateDirectory(ArchiveReportDir + "\\" + dir.Name);
+                    var dir = new DirectoryInfo(Path.Combine(ArchiveReportDir, ProcessedFolderName));
+                    if (!Directory.Exists(Path.Combine(ArchiveReportDir, dir.Name)))
+                        Directory.CreateDirectory(Path.Combine(ArchiveReportDir, dir.Name));
                     // From this point on, ArchiveReportDir points at the dated or source-named
                     // subfolder.
-                    ArchiveReportDir = ArchiveReportDir + @"\" + dir.Name;
+                    ArchiveReportDir = Path.Combine(ArchiveReportDir, dir.Name);
                     foreach (string file in Directory.GetFiles(DirToProcess, "*.*"))
                     {
                         var fileName = Path.GetFileName(file);
@@ -475,7 +475,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                     foreach (string file in Directory.GetFiles(DirToProcess, "*.*"))
                     {
                         var fileName = Path.GetFileName(file);
-                        File.Delete(DirToProcess + @"\" + fileName);
+                        File.Delete(Path.Combine(DirToProcess, fileName));
                         LogWriter.Log("Deleted unwanted file: " + fileName, logSrc, EventLogEntryType.Information);
                     }
 

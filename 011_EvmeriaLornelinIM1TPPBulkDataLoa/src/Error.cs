@@ -18,7 +18,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
         public Error(string practice)
         {
             // The path comes from the process working directory, not from the assembly location.
-            configFilePath = Directory.GetCurrentDirectory() + @"\" + practice + "TPPIM1Config.xml";
+            configFilePath = Path.Combine(Directory.GetCurrentDirectory(), practice + "TPPIM1Config.xml");
         }
 
         public bool IsInError

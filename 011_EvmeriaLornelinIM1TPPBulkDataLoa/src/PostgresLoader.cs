@@ -59,7 +59,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
         protected override void LoadManifest(string dirToProcess)
         {
             LogWriter.Log("Entering LoadManifest", logSrc, EventLogEntryType.Information);
-            string h = dirToProcess + "\\SRManifest.csv";
+            string h = Path.Combine(dirToProcess, "SRManifest.csv");
             FileInfo hm = new FileInfo(h);
 
             string filename = Path.GetFileName(h);

@@ -230,7 +230,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
         /// Reads the reporting flag from each practice. CanReport ends up holding the last
         /// non-empty value read.
         /// </summary>
-        public override Evmeria.Lornelin.IM1.TPP.Common.Error GetFlag(Evmeria.Lornelin.IM1.TPP.Common.IConfiguration config)
+        public override Error GetFlag(Evmeria.Lornelin.IM1.TPP.Common.IConfiguration config)
         {
             string practiceList = config.DTSXPractices.ToString();
             foreach (string practice in practiceList.Split(','))
