@@ -15,7 +15,7 @@ namespace Tests
     public class BaseTests
     {
         // Encrypts in DecryptStringAES's format: base64 of [IV][AES-256-CBC], key from Rfc2898DeriveBytes.
-        static string Encrypt(string text, string secret)
+        internal static string Encrypt(string text, string secret)
         {
             using (Aes aes = Aes.Create())
             {
