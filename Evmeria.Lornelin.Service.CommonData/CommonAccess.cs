@@ -10,7 +10,7 @@ namespace Evmeria.Lornelin.Service.CommonData
     /// </summary>
     public class CommonAccess
     {
-        private readonly string connectionString = ConfigurationManager.ConnectionStrings["EDTV2"].ConnectionString;
+        private static readonly string connectionString = ConfigurationManager.ConnectionStrings["EDTV2"].ConnectionString;
 
         /// <summary>
         /// The Name and Value rows of the source's configuration. The connection closes with the reader.
