@@ -10,6 +10,8 @@ command -v mono >/dev/null || need+=(mono-complete)
 command -v Xvfb >/dev/null || need+=(xvfb xauth)
 [ -e /usr/lib/libgdiplus.so ] || [ -e /usr/lib/libgdiplus.so.0 ] || ls /usr/lib/*/libgdiplus.so* >/dev/null 2>&1 || need+=(libgdiplus)
 ls -d /usr/lib/postgresql/*/bin >/dev/null 2>&1 || need+=(postgresql)
+command -v gpg >/dev/null || need+=(gnupg)
+[ -x /usr/sbin/sshd ] || need+=(openssh-server)
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null || exit 1
 fi
@@ -31,6 +33,18 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/5432) 2>/dev/null; then
   runuser -u postgres -- "$pgbin/pg_ctl" -D "$pgdata" -w -l "$scratch/pg.log" -o "-c listen_addresses=localhost -c port=5432 -c unix_socket_directories=$scratch" start >/dev/null || { cat "$scratch/pg.log"; exit 1; }
 fi
 export EVM_PG="Host=127.0.0.1;Port=5432;Username=postgres;Password=<postgres-password>"
+
+# sshd on 127.0.0.1:2222 serving SFTP (internal-sftp) for the EMIS download; its host key and the
+# client key pair the tests log in with are made here. EVM_SSH_KEY names the client's private key.
+export EVM_SSH_KEY="$scratch/ssh/client_key"
+if ! (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null; then
+  mkdir -p "$scratch/ssh" /run/sshd
+  ssh-keygen -q -t ed25519 -N '' -f "$scratch/ssh/host_key" && ssh-keygen -q -t ed25519 -N '' -f "$EVM_SSH_KEY" || exit 1
+  /usr/sbin/sshd -D -f /dev/null -o ListenAddress=127.0.0.1 -o Port=2222 -o HostKey="$scratch/ssh/host_key" \
+    -o AuthorizedKeysFile="$EVM_SSH_KEY.pub" -o StrictModes=no -o PasswordAuthentication=no \
+    -o KbdInteractiveAuthentication=no -o Subsystem="sftp internal-sftp" -o PidFile=none & pids+=($!)
+  for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null && break; sleep 0.1; done
+fi
 
 # Windows Forms tests need a display.
 if [ -z "${DISPLAY:-}" ]; then

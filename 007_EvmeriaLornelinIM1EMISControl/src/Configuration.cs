@@ -142,9 +142,9 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
             {
                 if (localDestinationDirectory != null)
                 {
-                    if (!localDestinationDirectory.EndsWith(@"\"))
+                    if (!localDestinationDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {
-                        localDestinationDirectory += "\\";
+                        localDestinationDirectory += Path.DirectorySeparatorChar;
                     }
                 }
                 return localDestinationDirectory;
@@ -242,7 +242,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
         {
             get
             {
-                return string.Format(@"{0}\{1}PrivateKey.gpg", Directory.GetCurrentDirectory(), agreementGUID);
+                return string.Format("{0}{2}{1}PrivateKey.gpg", Directory.GetCurrentDirectory(), agreementGUID, Path.DirectorySeparatorChar);
             }
             set
             {

@@ -7,7 +7,7 @@ using System.Linq;
 using Evmeria.Lornelin.IM1.BaseCommon;
 using Evmeria.Lornelin.IM1.EMIS.BulkDataLoader;
 using Evmeria.Lornelin.IM1.EMIS.Common;
-using Evmeria.Lornelin.IM1.EMIS.Control.ConfigServiceReference1;
+using Evmeria.Lornelin.IM1.TPP.Control.ConfigServiceReference1;
 using Evmeria.Lornelin.IM1.EMIS.KeyDeliveryClient;
 using Evmeria.Lornelin.Service.CommonData;
 using Evmeria.Lornelin.Service.Logging;
@@ -242,6 +242,9 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                     break;
                 case "BULKLOADBLOCKS":
                     conf.BulkLoadBlocks = int.Parse(switchValue);
+                    break;
+                case "LOCALEXTRACTIONDIRECTORY":
+                    conf.LocalExtractionDirectory = switchValue;
                     break;
                 case "LOCALARCHIVEDIRECTORY":
                     conf.LocalArchiveDirectory = switchValue;
@@ -553,8 +556,8 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                                 // NOT VERY ELEGANT - HARDCODING : underscore in file for creation date
                                 //kb.eipu.180312235-180414235_20140510184027.gpg
 
-                                List<string> fileSplit = fileStream.Name.Split(new char[] { '_' }).ToList();
-                                string batchEndDate = fileSplit[3];
+                                List<string> fileSplit = file.Name.Split(new char[] { '_' }).ToList();
+                                string batchEndDate = fileSplit[fileSplit.Count - 1].Substring(0, 14);
 
                                 /*The incoming file should be named in the following format {BatchStart}-{BatchEnd}_{YYYYMMDDHHMMSS}  where the later is the sFTPLocalName*/
 

@@ -161,6 +161,8 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                                     s = s + dr.GetString(1).Trim() + ",";
                                     sInclQuotes = sInclQuotes + "\"" + dr.GetString(1).Trim() + "\",";
                                 }
+                                // The loads below run on this connection, which takes one command at a time.
+                                dr.Close();
                                 if (s.EndsWith(","))
                                 {
                                     s = s.Remove(s.Length - 1);

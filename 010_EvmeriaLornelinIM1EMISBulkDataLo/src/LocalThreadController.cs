@@ -101,13 +101,13 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
             //* Check that the Target directory exists and create it if not.
             //* Move the source file to the target directory.
 
-            if(!Directory.Exists(string.Format(@"{0}\{1}", conf.LocalExtractionDirectory, tblName)))
+            if(!Directory.Exists(Path.Combine(conf.LocalExtractionDirectory, tblName)))
             {
-                LogWriter.Log(string.Format("Directory {0} did not exist.  About to create it.", string.Format(@"{0}\{1}", conf.LocalExtractionDirectory, tblName)), controlSource, EventLogEntryType.Warning);
-                Directory.CreateDirectory(string.Format(@"{0}\{1}", conf.LocalExtractionDirectory, tblName));
+                LogWriter.Log(string.Format("Directory {0} did not exist.  About to create it.", Path.Combine(conf.LocalExtractionDirectory, tblName)), controlSource, EventLogEntryType.Warning);
+                Directory.CreateDirectory(Path.Combine(conf.LocalExtractionDirectory, tblName));
             }
 
-            string newfName = string.Format(@"{0}\{1}\{2}", conf.LocalExtractionDirectory, tblName, Path.GetFileName(fName));
+            string newfName = Path.Combine(conf.LocalExtractionDirectory, tblName, Path.GetFileName(fName));
             LogWriter.Log(string.Format("About to move file: {0} to {1}", fName, newfName), controlSource, EventLogEntryType.Information);
             
             //* If the file already exists then delete it
@@ -138,10 +138,12 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                 }
 
                 string[] directories = new[] {conf.LocalExtractionDirectory};
+                // The cap below applies to this run only; the shared configuration keeps its value.
+                int bulkLoadBlocks = conf.BulkLoadBlocks;
 
                 // With one block or fewer the CSVs stay in the top folder. That folder is then the
                 // only entry, which yields a single block.
-                if (conf.BulkLoadBlocks > 1)
+                if (bulkLoadBlocks > 1)
                 {
                     SubDivide(conf);
                     // Takes every subfolder, including any left from earlier runs, not only those
@@ -152,11 +154,11 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                 // Counts folders, not files.
                 var fileCount = directories.Count();
 
-                if(conf.BulkLoadBlocks > fileCount)
+                if(bulkLoadBlocks > fileCount)
                 {
                     // Never more blocks than folders. With no folders both become zero, and the
                     // single-block branch below keeps this from dividing by zero.
-                    conf.BulkLoadBlocks = fileCount;
+                    bulkLoadBlocks = fileCount;
                 }
                 //* Divides the number of files into the number of BulkLoadBlocks to determin the start/end of the block
                 //* but has a remainder.  Does not know where to put the remainder so just sticks it on at the end.
@@ -165,7 +167,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                 List<BlockManager> blocks = new List<BlockManager>();
                 // After the cap this only holds when the two are equal, e.g. 3 folders and 3
                 // blocks give one block over all three.
-                if (fileCount <= conf.BulkLoadBlocks)
+                if (fileCount <= bulkLoadBlocks)
                 {
                     LogWriter.LogInfomationMsg("Only one block is required.", controlSource);
                     blocks.Add(new BlockManager(controlSource, 0, fileCount));
@@ -174,7 +176,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                 {
                     // A BulkLoadBlocks of zero with folders present throws DivideByZeroException
                     // here, which the general catch turns into IsInError.
-                    Int32 processFiles = fileCount / conf.BulkLoadBlocks;
+                    Int32 processFiles = fileCount / bulkLoadBlocks;
                     // 778 folders over 50 blocks is a step of 15. That gives 52 blocks, the last
                     // holding 13, so the thread count can exceed BulkLoadBlocks.
                     for (int x = 0; x < fileCount; x += processFiles)
