@@ -23,7 +23,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.KeyDeliveryClient
         /// <summary>
         /// Asks the service at KeyMasterWebService for the practice's agreement GUID and private key,
         /// sets the GUID, writes the key where GpgPrivateKeyPath looks for it and stores the GUID
-        /// in the source's configuration. Failures are logged.
+        /// in the source's configuration. Failures and a practice without a key are logged.
         /// </summary>
         public void CheckForNewKey(int sourceID)
         {
@@ -32,6 +32,11 @@ namespace Evmeria.Lornelin.IM1.EMIS.KeyDeliveryClient
                 IMKeyDeliveryService service = new IMKeyDeliveryService();
                 service.Url = config.KeyMasterWebService;
                 AgreementKey key = service.GetAgreementKey(config.PracticeCode);
+                if (key == null || key.AgreementGUID == null)
+                {
+                    LogWriter.Log(string.Format("KeyMaster: the service holds no key for practice {0}", config.PracticeCode), name, EventLogEntryType.Error);
+                    return;
+                }
                 config.AgreementGUID = key.AgreementGUID;
                 File.WriteAllBytes(config.GpgPrivateKeyPath, key.PrivateKey);
                 new CommonAccess().UpdateConfiguration("AGREEMENTGUID", key.AgreementGUID, sourceID);

@@ -22,7 +22,7 @@ g --armor --export-secret-keys "$fpr" > "$dir/keys/$practice/$guid.asc"
 printf '%s\r\n' '"CodeId","Term","ReadTermId","SnomedCTCode","EmisCodeCategoryDescription"' \
   '"101","Asthma","H33..","195967001","Diagnosis"' \
   '"102","Essential","G20..","59621000","Diagnosis"' \
-  '"103","Type 2 diabetes' 'mellitus","C10F.","44054006",""' \
+  '"103","Type 2 diabetes ' 'mellitus","C10F.","44054006",""' \
   '"104","Blood pressure","246..","75367002","Observation"' > "$dir/csv/1-5_Coding_ClinicalCode_20240102030405.csv"
 # Incremental: 102 changes, 105 is new.
 if [ "$order" = header ]; then

@@ -363,9 +363,9 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
         {
             get
             {
-                if (!localArchiveDirectory.EndsWith(@"\"))
+                if (!localArchiveDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    localArchiveDirectory += "\\";
+                    localArchiveDirectory += Path.DirectorySeparatorChar;
                 }
                 return localArchiveDirectory;
             }

@@ -185,6 +185,9 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                     }
                 }
                 CheckConfigurationIsCurrent(conf);
+                //A run without a new batch saves back the batch and date it started with.
+                batchNumberToStore = conf.LastBatch;
+                batchDateToStore = conf.LastLoaded;
 
 
             //Do an explicit log here so we get some sFTP information in there on startup.
