@@ -1,10 +1,12 @@
 namespace Evmeria.Lornelin.IM1.EMIS.Common
 {
-    /// <summary>What the EMIS decryption and bulk loader read from the EMIS controller's configuration.</summary>
+    /// <summary>What the EMIS decryption, bulk loader and key delivery client use of the EMIS controller's configuration.</summary>
     public interface IConfiguration
     {
         string GpgPrivateKeyPath { get; }
-        string AgreementGUID { get; }
+        string AgreementGUID { get; set; }
+        string PracticeCode { get; }
+        string KeyMasterWebService { get; }
         string GpgExePath { get; }
         string PassPhrase { get; }
         string LocalExtractionDirectory { get; }
