@@ -513,6 +513,8 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                             string.Format("Rebulk available batchRange{0} - {1} previous stored batch number {2}",
                                           batchRange[0], batchRange[1], lastBatchFromConf), Name,
                             EventLogEntryType.Verbose);
+                        //The rebulk starts the batch count again, so its files are the ones downloaded below.
+                        c.LastBatch = 0;
                         nextBatchFilesExist = true;
                         break;
                     }
