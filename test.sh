@@ -35,9 +35,10 @@ fi
 export EVM_PG="Host=127.0.0.1;Port=5432;Username=postgres;Password=<postgres-password>"
 
 # sshd on 127.0.0.1:2222 serving SFTP (internal-sftp) for the EMIS download; its host key and the
-# client key pair the tests log in with are made here. EVM_SSH_KEY names the client's private key.
-export EVM_SSH_KEY="$scratch/ssh/client_key"
+# client key pair the tests log in with are made here. EVM_SSH_KEY names the client's private key
+# (an sshd already running must accept the one EVM_SSH_KEY names).
 if ! (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null; then
+  export EVM_SSH_KEY="$scratch/ssh/client_key"
   mkdir -p "$scratch/ssh" /run/sshd
   ssh-keygen -q -t ed25519 -N '' -f "$scratch/ssh/host_key" && ssh-keygen -q -t ed25519 -N '' -f "$EVM_SSH_KEY" || exit 1
   /usr/sbin/sshd -D -f /dev/null -o ListenAddress=127.0.0.1 -o Port=2222 -o HostKey="$scratch/ssh/host_key" \

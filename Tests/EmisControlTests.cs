@@ -83,6 +83,7 @@ namespace Tests
 
         static void NewIm1Web()
         {
+            NpgsqlConnection.ClearAllPools();
             using (var conn = new NpgsqlConnection(Pg))
             {
                 conn.Open();
@@ -116,7 +117,7 @@ namespace Tests
             return value;
         }
 
-        /// <summary>Runs the controller once through the start; returns its log and the source's ID.</summary>
+        /// <summary>Runs the controller once through the start in a folder of its own; returns its log.</summary>
         string Run(string lastBatch, string runInHour, out int source)
         {
             NewIm1Web();
@@ -131,21 +132,16 @@ namespace Tests
                 "BULKLOADCONNECTIONSTRING", BulkLoadConnectionString, "BULKLOADDATABASEPASSWORD", Encrypt(PgPassword),
                 "RUNINHOUR", runInHour, "AGREEMENTGUID", "*INSERT EMIS GUID HERE*", "PRACTICECODE", batches.Env["PRACTICE"],
                 "KEYMASTERWEBSERVICE", batches.KeyMaster, "ISCURRENT", "true", "LASTBATCH", lastBatch, "LASTLOADED", "2024-01-01 00:00:00");
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            string cwd = Environment.CurrentDirectory;
-            try
+            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" Evmeria.Lornelin.IM1.EMIS.Control.Controller EmisControlTests {2}",
+                Path.Combine(Root, "Evmeria.Lornelin.Service.Control", "bin", "Debug", "net48", "Evmeria.Lornelin.Service.Control.exe"),
+                Path.Combine(Root, "007_EvmeriaLornelinIM1EMISControl", "bin", "Debug", "net48", "Evmeria.Lornelin.IM1.EMIS.Control.dll"), source))
+                { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = work };
+            using (Process p = Process.Start(start))
             {
-                Console.SetOut(log);
-                Environment.CurrentDirectory = work;
-                Evmeria.Lornelin.Service.Control.Program.Main(new[] { typeof(Evmeria.Lornelin.IM1.EMIS.Control.Controller).Assembly.Location, "Evmeria.Lornelin.IM1.EMIS.Control.Controller", "EmisControlTests", source.ToString() });
+                string log = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return log;
             }
-            finally
-            {
-                Environment.CurrentDirectory = cwd;
-                Console.SetOut(console);
-            }
-            return log.ToString();
         }
 
         [Fact]
