@@ -1,5 +1,5 @@
 // Stand-in for the IMKeyDelivery web service (an asmx service answering SOAP 1.1) on 127.0.0.1.
-// Usage: IMKeyDelivery.exe <port> <record file>. Every call is appended to the record file as one line
+// Usage: IMKeyDelivery.exe <port> <record file> [key folder]. Every call is appended to the record file as one line
 // (operation and its arguments, tab-separated) and answered from what was received. An operation is one
 // entry in Operations: it gets the request element and returns the content of its Result element.
 using System;
@@ -19,11 +19,16 @@ namespace IMKeyDelivery
         static readonly Dictionary<string, Func<XElement, object>> Operations = new Dictionary<string, Func<XElement, object>>
         {
             { "ReportInstallResult", r => "Report received: " + Arg(r, "natCode") + ", system " + Arg(r, "clinSysID") + ", " + Arg(r, "installerVersion") + ", result " + Arg(r, "result") + ", " + Arg(r, "installMessage") },
+            { "GetAgreementKey", r => AgreementKey(Arg(r, "practiceCode")) },
         };
         static string record;
 
+        /// <summary>Keys GetAgreementKey serves: KeyFolder/practice code/agreement GUID.asc.</summary>
+        public static string KeyFolder;
+
         static void Main(string[] args)
         {
+            if (args.Length > 2) KeyFolder = args[2];
             Start(int.Parse(args[0]), args[1]);
             Console.WriteLine("IMKeyDelivery stand-in on http://127.0.0.1:" + args[0] + "/IMKeyDelivery/Service.asmx, recording to " + args[1]);
             Thread.Sleep(Timeout.Infinite);
@@ -32,6 +37,15 @@ namespace IMKeyDelivery
         public static string Arg(XElement request, string name)
         {
             return (string)request.Element(ns + name);
+        }
+
+        // The practice's first key file: its name (the agreement GUID) and content; nothing if none.
+        static object AgreementKey(string practiceCode)
+        {
+            string dir = Path.Combine(KeyFolder ?? "", practiceCode ?? "");
+            string key = Directory.Exists(dir) ? Directory.GetFiles(dir, "*.asc").OrderBy(f => f).FirstOrDefault() : null;
+            if (key == null) return null;
+            return new[] { new XElement(ns + "AgreementGUID", Path.GetFileNameWithoutExtension(key)), new XElement(ns + "PrivateKey", Convert.ToBase64String(File.ReadAllBytes(key))) };
         }
 
         public static HttpListener Start(int port, string recordFile)
