@@ -33,8 +33,13 @@ kd=8731; up $kd && kd=$(python3 -c 'import socket; s=socket.socket(); s.bind(("1
 mono "$root/stubs/IMKeyDelivery/bin/Debug/net48/IMKeyDelivery.exe" $kd "$run/keydelivery.log" "$run/data/keys" >/dev/null & pids+=($!); wait_up $kd
 
 # Configuration secrets are stored as DecryptStringAES reads them (EMIS's shared secret is empty).
-enc() { local key iv; key=$(python3 -c "import hashlib; print(hashlib.pbkdf2_hmac('sha1', b'', b'Lornelin.IM1.Salt', 1000, 32).hex())"); iv=$(openssl rand -hex 16)
-  { printf %s "$iv" | xxd -r -p; printf %s "$1" | openssl enc -aes-256-cbc -K "$key" -iv "$iv"; } | base64 -w0; }
+enc() { python3 - "$1" <<'PY'
+import base64, hashlib, os, subprocess, sys
+key, iv = hashlib.pbkdf2_hmac('sha1', b'', b'Lornelin.IM1.Salt', 1000, 32), os.urandom(16)
+out = subprocess.run(['openssl', 'enc', '-aes-256-cbc', '-K', key.hex(), '-iv', iv.hex()], input=sys.argv[1].encode(), capture_output=True, check=True).stdout
+print(base64.b64encode(iv + out).decode())
+PY
+}
 $pg -c "DROP DATABASE IF EXISTS emis_im1web" -c "CREATE DATABASE emis_im1web" && $pg -d emis_im1web -f "$root/010_EvmeriaLornelinIM1EMISBulkDataLo/im1web_Schema_Config.sql" || exit 1
 $pg -Atc "SELECT 1 FROM pg_database WHERE datname = 'edtv2'" | grep -q 1 || $pg -c "CREATE DATABASE edtv2"
 $pg -d edtv2 -Atc "SELECT to_regclass('sourceconfiguration') IS NULL" | grep -q t && $pg -d edtv2 -f "$root/Evmeria.Lornelin.Service.CommonData/EDTV2_Schema.sql"
