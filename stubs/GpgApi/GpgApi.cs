@@ -37,20 +37,18 @@ namespace GpgApi
 
         public abstract GpgInterfaceResult Execute();
 
-        /// <summary>Runs gpg with the home and arguments given, writing input to its standard input.</summary>
-        protected static int Run(string home, string arguments, string input, out string output)
+        /// <summary>Runs gpg in the home given with the passphrase on its standard input; output is what it reports.</summary>
+        protected static int Run(string home, string arguments, string passphrase, out string output)
         {
-            ProcessStartInfo psi = new ProcessStartInfo(ExePath, string.Format("--homedir \"{0}\" --no-permission-warning --batch --yes --pinentry-mode loopback {1}", home, arguments));
+            ProcessStartInfo psi = new ProcessStartInfo(ExePath, string.Format("--homedir \"{0}\" --no-permission-warning --batch --yes --pinentry-mode loopback --passphrase-fd 0 {1}", home, arguments));
             psi.UseShellExecute = false;
             psi.RedirectStandardInput = true;
             psi.RedirectStandardError = true;
-            psi.RedirectStandardOutput = true;
             using (Process p = Process.Start(psi))
             {
-                p.StandardInput.Write(input);
+                p.StandardInput.WriteLine(passphrase);
                 p.StandardInput.Close();
-                string stdout = p.StandardOutput.ReadToEndAsync().Result;
-                output = p.StandardError.ReadToEnd() + stdout;
+                output = p.StandardError.ReadToEnd();
                 p.WaitForExit();
                 return p.ExitCode;
             }
@@ -80,10 +78,10 @@ namespace GpgApi
             try
             {
                 string output;
-                int rc = Run(home, string.Format("--passphrase-fd 0 --import \"{0}\"", privateKeyPath), passphrase + "\n", out output);
+                int rc = Run(home, string.Format("--import \"{0}\"", privateKeyPath), passphrase, out output);
                 if (rc == 0)
                 {
-                    rc = Run(home, string.Format("--passphrase-fd 0 --output \"{0}\" --decrypt \"{1}\"", destination, source), passphrase + "\n", out output);
+                    rc = Run(home, string.Format("--output \"{0}\" --decrypt \"{1}\"", destination, source), passphrase, out output);
                 }
                 return new GpgInterfaceResult(rc == 0 ? GpgInterfaceStatus.success : GpgInterfaceStatus.error, output);
             }
