@@ -7,7 +7,7 @@ using System.Linq;
 using Evmeria.Lornelin.IM1.BaseCommon;
 using Evmeria.Lornelin.IM1.EMIS.BulkDataLoader;
 using Evmeria.Lornelin.IM1.EMIS.Common;
-using Evmeria.Lornelin.IM1.EMIS.Control.ConfigServiceReference1;
+using Evmeria.Lornelin.IM1.TPP.Control.ConfigServiceReference1;
 using Evmeria.Lornelin.IM1.EMIS.KeyDeliveryClient;
 using Evmeria.Lornelin.Service.CommonData;
 using Evmeria.Lornelin.Service.Logging;
@@ -185,6 +185,9 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                     }
                 }
                 CheckConfigurationIsCurrent(conf);
+                //A run without a new batch saves back the batch and date it started with.
+                batchNumberToStore = conf.LastBatch;
+                batchDateToStore = conf.LastLoaded;
 
 
             //Do an explicit log here so we get some sFTP information in there on startup.
@@ -242,6 +245,9 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                     break;
                 case "BULKLOADBLOCKS":
                     conf.BulkLoadBlocks = int.Parse(switchValue);
+                    break;
+                case "LOCALEXTRACTIONDIRECTORY":
+                    conf.LocalExtractionDirectory = switchValue;
                     break;
                 case "LOCALARCHIVEDIRECTORY":
                     conf.LocalArchiveDirectory = switchValue;
@@ -507,6 +513,8 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                             string.Format("Rebulk available batchRange{0} - {1} previous stored batch number {2}",
                                           batchRange[0], batchRange[1], lastBatchFromConf), Name,
                             EventLogEntryType.Verbose);
+                        //The rebulk starts the batch count again, so its files are the ones downloaded below.
+                        c.LastBatch = 0;
                         nextBatchFilesExist = true;
                         break;
                     }
@@ -553,8 +561,8 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                                 // NOT VERY ELEGANT - HARDCODING : underscore in file for creation date
                                 //kb.eipu.180312235-180414235_20140510184027.gpg
 
-                                List<string> fileSplit = fileStream.Name.Split(new char[] { '_' }).ToList();
-                                string batchEndDate = fileSplit[3];
+                                List<string> fileSplit = file.Name.Split(new char[] { '_' }).ToList();
+                                string batchEndDate = fileSplit[fileSplit.Count - 1].Substring(0, 14);
 
                                 /*The incoming file should be named in the following format {BatchStart}-{BatchEnd}_{YYYYMMDDHHMMSS}  where the later is the sFTPLocalName*/
 
