@@ -11,6 +11,8 @@ command -v Xvfb >/dev/null || need+=(xvfb xauth)
 command -v xwininfo >/dev/null || need+=(x11-utils)
 [ -e /usr/lib/libgdiplus.so ] || [ -e /usr/lib/libgdiplus.so.0 ] || ls /usr/lib/*/libgdiplus.so* >/dev/null 2>&1 || need+=(libgdiplus)
 ls -d /usr/lib/postgresql/*/bin >/dev/null 2>&1 || need+=(postgresql)
+command -v gpg >/dev/null || need+=(gnupg)
+[ -x /usr/sbin/sshd ] || need+=(openssh-server)
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null || exit 1
 fi
@@ -39,6 +41,19 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null; then
   for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null && break; sleep 0.1; done
 fi
 export EVM_SQL="Server=127.0.0.1,14330;User Id=sa;Password=<sa-password>"
+
+# sshd on 127.0.0.1:2222 serving SFTP (internal-sftp) for the EMIS download; its host key and the
+# client key pair the tests log in with are made here. EVM_SSH_KEY names the client's private key
+# (an sshd already running must accept the one EVM_SSH_KEY names).
+if ! (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null; then
+  export EVM_SSH_KEY="$scratch/ssh/client_key"
+  mkdir -p "$scratch/ssh" /run/sshd
+  ssh-keygen -q -t ed25519 -N '' -f "$scratch/ssh/host_key" && ssh-keygen -q -t ed25519 -N '' -f "$EVM_SSH_KEY" || exit 1
+  /usr/sbin/sshd -D -f /dev/null -o ListenAddress=127.0.0.1 -o Port=2222 -o HostKey="$scratch/ssh/host_key" \
+    -o AuthorizedKeysFile="$EVM_SSH_KEY.pub" -o StrictModes=no -o PasswordAuthentication=no \
+    -o KbdInteractiveAuthentication=no -o Subsystem="sftp internal-sftp" -o PidFile=none & pids+=($!)
+  for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null && break; sleep 0.1; done
+fi
 
 # Windows Forms tests need a display.
 if [ -z "${DISPLAY:-}" ]; then
