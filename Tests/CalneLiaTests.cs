@@ -89,6 +89,7 @@ namespace Tests
 
         [Theory]
         [InlineData(19, "Evmeria.Lornelin.IM1.TPP.Control", "im1tpp", "im1tpp.\"SRCode\"")]
+        [InlineData(27, "Evmeria.Lornelin.IM1.EMIS.Control", "im1web", "im1web.\"Coding_ClinicalCode\"")]
         public void UpdateWritesTheFilesAppliesTheSchemaEditsTheConfigAndReports(int clinSysID, string dll, string db, string table)
         {
             if ((long)Sql("postgres", "SELECT count(*) FROM pg_database WHERE datname = '" + db + "'") == 0)
