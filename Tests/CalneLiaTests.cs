@@ -78,12 +78,14 @@ namespace Tests
             return File.Exists(reports) ? File.ReadAllLines(reports).Select(l => l.Split('\t')).ToArray() : new string[0][];
         }
 
-        static object Sql(string db, string sql)
+        static object Sql(string db, string sql, string p = null)
         {
             using (var c = new NpgsqlConnection(Environment.GetEnvironmentVariable("EVM_PG") + ";Database=" + db))
             {
                 c.Open();
-                return new NpgsqlCommand(sql, c).ExecuteScalar();
+                var command = new NpgsqlCommand(sql, c);
+                command.Parameters.AddWithValue("p", (object)p ?? DBNull.Value);
+                return command.ExecuteScalar();
             }
         }
 
@@ -92,7 +94,7 @@ namespace Tests
         [InlineData(27, "Evmeria.Lornelin.IM1.EMIS.Control", "im1web", "im1web.\"Coding_ClinicalCode\"")]
         public void UpdateWritesTheFilesAppliesTheSchemaEditsTheConfigAndReports(int clinSysID, string dll, string db, string table)
         {
-            if ((long)Sql("postgres", "SELECT count(*) FROM pg_database WHERE datname = '" + db + "'") == 0)
+            if ((long)Sql("postgres", "SELECT count(*) FROM pg_database WHERE datname = @p", db) == 0)
                 Sql("postgres", "CREATE DATABASE " + db);
             Put(Ini["Evmeria"][0], "Practice Code=a12345\r\n");
             Put(Ini["ApUtilityConfig"][0], "ClinicalSystemsID=" + clinSysID + "\r\n");
@@ -104,7 +106,7 @@ namespace Tests
             string[][] reports = Run(current);
 
             Assert.Equal(dll, AssemblyName.GetAssemblyName(Path.Combine(dir, Edt + dll + ".dll")).Name);
-            Assert.True((bool)Sql(db, "SELECT to_regclass('" + table + "') IS NOT NULL"), table);
+            Assert.True((bool)Sql(db, "SELECT to_regclass(@p) IS NOT NULL", table), table);
             Assert.Contains("name=\"LogSwitch\" value=\"2\"", File.ReadAllText(Path.Combine(dir, Regulator + "config")));
             Assert.Contains("<startup useLegacyV2RuntimeActivationPolicy=\"true\">", File.ReadAllText(Path.Combine(dir, Regulator + "Config")));
             Assert.Equal(2, reports.Length);
