@@ -363,7 +363,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
         {
             get
             {
-                if (!localArchiveDirectory.EndsWith(@"\"))
+                if (localArchiveDirectory != null && !localArchiveDirectory.EndsWith(@"\"))
                 {
                     localArchiveDirectory += "\\";
                 }
