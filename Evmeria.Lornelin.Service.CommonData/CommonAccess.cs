@@ -25,13 +25,14 @@ namespace Evmeria.Lornelin.Service.CommonData
         }
 
         /// <summary>
-        /// Sets the value of the source's existing configuration row named key.
+        /// Sets the value of the source's existing configuration row named key (in any case, as SQL Server
+        /// compares names under its default collation).
         /// </summary>
         public void UpdateConfiguration(string key, string val, int sourceID)
         {
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
-                SqlCommand cmd = new SqlCommand("UPDATE SourceConfiguration SET Value = @Val WHERE Name = @Key AND SourceID = @SourceID", conn);
+                SqlCommand cmd = new SqlCommand("UPDATE SourceConfiguration SET Value = @Val WHERE upper(Name) = upper(@Key) AND SourceID = @SourceID", conn);
                 cmd.Parameters.AddWithValue("@Val", val);
                 cmd.Parameters.AddWithValue("@Key", key);
                 cmd.Parameters.AddWithValue("@SourceID", sourceID);
