@@ -363,7 +363,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
         {
             get
             {
-                if (!localArchiveDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                if (localArchiveDirectory != null && !localArchiveDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     localArchiveDirectory += Path.DirectorySeparatorChar;
                 }
