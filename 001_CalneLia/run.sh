@@ -8,7 +8,7 @@
 set -u
 R=$(cd "$(dirname "$0")/.." && pwd); id=$1; version=$2; shift 2
 W=$(mktemp -d /tmp/calnelia-run.XXXXXX) && cd "$W" || exit 1
-export XDG_CONFIG_HOME=$W   # ApplicationData: the LETO path writes its pgpass.conf there
+export XDG_CONFIG_HOME=$W/config   # ApplicationData: the LETO path writes its pgpass.conf there
 pids=(); trap 'kill "${pids[@]}" 2>/dev/null' EXIT
 export PGHOST=127.0.0.1 PGUSER=postgres PGPASSWORD='<postgres-password>'
 for db in im1tpp im1web edtv2; do
