@@ -1,8 +1,6 @@
 using System;
 using System.Configuration;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Configuration;
 using Evmeria.API.ACS;
@@ -22,10 +20,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(root, "P1.secret"), "s1");
             folder = Directory.CreateDirectory(Path.Combine(root, "P1")).FullName;
             File.WriteAllText(Path.Combine(folder, "a.xml"), "<a/>");
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = Loopback.FreePort();
             host = AcsDataService.AcsDataService.Open(root, port);
             ClientSection client = (ClientSection)ConfigurationManager.GetSection("system.serviceModel/client");
             client.Endpoints[0].Address = new Uri("http://127.0.0.1:" + port + "/ACSDataService.svc");

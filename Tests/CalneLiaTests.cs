@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using Npgsql;
 using Xunit;
@@ -36,19 +35,11 @@ namespace Tests
             string app = Directory.CreateDirectory(Path.Combine(dir, "app")).FullName;
             foreach (string f in Directory.GetFiles(bin)) File.Copy(f, Path.Combine(app, Path.GetFileName(f)));
             current = AssemblyName.GetAssemblyName(Path.Combine(app, "CalneLia.exe")).Version.ToString();
-            service = IMKeyDelivery.Service.Start(port = FreePort(), Path.Combine(dir, "reports.txt"));
+            service = IMKeyDelivery.Service.Start(port = Loopback.FreePort(), Path.Combine(dir, "reports.txt"));
             Configure("127.0.0.1:8731", "127.0.0.1:" + port);
             Configure("http://127.0.0.1:8730/CalneLia.txt", new Uri(Path.Combine(dir, "CalneLia.txt")).AbsoluteUri);
         }
 
-        static int FreePort()
-        {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            return port;
-        }
 
         void Configure(string setting, string value)
         {
@@ -160,7 +151,7 @@ namespace Tests
         [InlineData("/RETRIES=0")]
         public void RetriesArgumentSetsTheReportRetries(string arg)
         {
-            Configure("127.0.0.1:" + port, "127.0.0.1:" + FreePort());   // nothing answers there
+            Configure("127.0.0.1:" + port, "127.0.0.1:" + Loopback.FreePort());   // nothing answers there
             Run("9.9.9.9", arg);
             Assert.Contains("WebServiceN3 result: ERROR", log);
             Assert.DoesNotContain("WAIT", log);

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -39,10 +38,7 @@ namespace Tests
             {
                 Process.Start(new ProcessStartInfo("bash", string.Format("\"{0}\" \"{1}\"", Path.Combine(Root, "Tests", "emis-testdata.sh"), Dir)) { UseShellExecute = false }).WaitForExit();
                 Env = File.ReadAllLines(Path.Combine(Dir, "env")).ToDictionary(l => l.Split('=')[0], l => l.Substring(l.IndexOf('=') + 1));
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                int port = ((IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
+                int port = Loopback.FreePort();
                 IMKeyDelivery.Service.KeyFolder = Path.Combine(Dir, "keys");
                 listener = IMKeyDelivery.Service.Start(port, Path.Combine(Dir, "keydelivery.log"));
                 KeyMaster = "http://127.0.0.1:" + port + "/IMKeyDelivery/Service.asmx";
