@@ -16,7 +16,7 @@ namespace Tests
     {
         public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
         {
-            return testCollections.OrderBy(c => c.DisplayName.Contains("WindowsShutdownDetection") || c.DisplayName.Contains("CalneLia"));
+            return testCollections.OrderBy(c => c.DisplayName.Contains("WindowsShutdownDetection"));
         }
     }
 }
