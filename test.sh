@@ -60,6 +60,8 @@ if [ -z "${DISPLAY:-}" ]; then
   d=$((100 + $$ % 800))
   Xvfb :$d -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & pids+=($!)
   export DISPLAY=:$d
+  # Ready before any test: a Windows Forms start without a display fails for the whole run.
+  for _ in $(seq 100); do [ -S /tmp/.X11-unix/X$d ] && break; sleep 0.1; done
 fi
 
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
