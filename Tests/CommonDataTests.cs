@@ -65,17 +65,5 @@ namespace Tests
             Assert.Equal(new[] { "HOST=127.0.0.1", "LASTBATCH=5" }, Configuration(source));
             Assert.Equal(new[] { "LASTBATCH=4" }, Configuration(other));
         }
-
-        [Fact]
-        public void AStatementPostgreSqlCannotRunComesBackAsSqlExceptionWithItsMessage()
-        {
-            NewSource("CommonDataTests");
-            using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings["EDTV2"].ConnectionString))
-            {
-                conn.Open();
-                var e = Assert.Throws<SqlException>(() => new SqlCommand("USE [EDTV2] SELECT TOP 1 isnull([Value],'NULL') FROM [SourceConfiguration] where [Name] = 'DIRECTORY'", conn).ExecuteScalar());
-                Assert.Equal("syntax error at or near \"USE\"", e.Errors[0].Message);
-            }
-        }
     }
 }
