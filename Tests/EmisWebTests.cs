@@ -17,8 +17,10 @@ namespace Tests
             File.WriteAllText(Path.Combine(folder, "Setup.xml"), "<Setup Database='50002' ProductID='SUP' UserID='user' Password='pw' />");
             File.WriteAllText(Path.Combine(folder, "Organisation.xml"), "<Organisation>Surgery</Organisation>");
             foreach (int n in new[] { 1001, 1002 })
-                foreach (string call in new[] { "PatientDemographics", "CodedRecord", "Events", "MedicationIssues", "MedicalRecord", "PatientAppointments" })
+                foreach (string call in new[] { "PatientDemographics", "CodedRecord", "Events", "MedicationIssues", "MedicalRecord" })
                     File.WriteAllText(Path.Combine(folder, call + "_" + n + ".xml"), "<" + call + ">" + n + "</" + call + ">");
+            File.WriteAllText(Path.Combine(folder, "PatientAppointments_1002.xml"), "<AppointmentList><Appointment><Date>20/12/2024</Date></Appointment>" +
+                "<Appointment><Date>01/01/2025</Date></Appointment><Appointment><Date>30/06/2025</Date></Appointment><Appointment><Date>01/07/2025</Date></Appointment></AppointmentList>");
             PatientAccess_20100519Class.DataFolder = folder;
         }
 
@@ -68,7 +70,7 @@ namespace Tests
             Assert.Equal("Events 1001", Root(access.GetEvents(1001)));
             Assert.Equal("MedicationIssues 1002", Root(access.GetMedicationIssues(1002)));
             Assert.Equal("MedicalRecord 1001", Root(access.GetMedicalRecord(1001)));
-            Assert.Equal("PatientAppointments 1002", Root(access.GetPatientAppointments(DateTime.Today, DateTime.Today, 1002)));
+            Assert.Equal("AppointmentList 01/01/202530/06/2025", Root(access.GetPatientAppointments(new DateTime(2025, 1, 1), new DateTime(2025, 6, 30), 1002)));
             Assert.Equal("Organisation Surgery", Root(access.GetOrganisationDetails()));
         }
 
@@ -109,7 +111,7 @@ namespace Tests
             EMISAccess access = LoggedIn();
             Assert.Null(access.GetPatientDemographics(999));           // 3: most getters give null
             Assert.Throws<ArgumentException>(() => access.GetMedicalRecord(999));
-            Assert.Throws<ArgumentException>(() => access.GetPatientAppointments(DateTime.Today, DateTime.Today, 999));
+            Assert.Throws<ArgumentException>(() => access.GetPatientAppointments(new DateTime(2023, 1, 1), new DateTime(2023, 12, 31), 1002));  // none in the period
             Assert.Throws<ArgumentException>(() => access.GetPatientSequence(1002, 10));
 
             LoggedIn().Logout();                                       // shares the session (4) and ends it

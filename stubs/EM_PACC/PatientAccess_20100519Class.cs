@@ -1,8 +1,9 @@
 // Stand-in for the EMIS Web patient access COM class EM_PACC.PatientAccess_20100519Class: a managed
 // class with the calls the EMIS Web wrapper makes, answering from a folder of XML files (DataFolder).
 // Setup.xml: <Setup Database= ProductID= UserID= Password= /> that the server accepts;
-// <Call>_<patient number>.xml: one patient's answer to one call (e.g. MedicalRecord_500.xml);
-// Organisation.xml: the practice. Sessions are shared by all instances, as on one server.
+// <Call>_<patient number>.xml: one patient's answer to one call (e.g. MedicalRecord_500.xml;
+// appointments are answered for the period asked, by each Appointment's Date); Organisation.xml: the practice.
+// Sessions are shared by all instances, as on one server.
 using System;
 using System.Globalization;
 using System.IO;
@@ -127,7 +128,19 @@ namespace EM_PACC
 
         public object GetPatientAppointments(string sessionID, string patNumber, string from, string to, out object data, out object error, out object outcomeStatus)
         {
-            return Answer(sessionID, "PatientAppointments_" + patNumber, out data, out error, out outcomeStatus);
+            Answer(sessionID, "PatientAppointments_" + patNumber, out data, out error, out outcomeStatus);
+            if (data == null) return outcomeStatus;
+            // Only the appointments from..to, both days included; none is outcome 3.
+            XElement list = XElement.Parse((string)data);
+            list.Descendants("Appointment").Where(a => Day((string)a.Element("Date")) < Day(from) || Day((string)a.Element("Date")) > Day(to)).Remove();
+            if (list.Descendants("Appointment").Any()) data = list.ToString();
+            else { data = null; error = "No appointments in the period"; outcomeStatus = 3; }
+            return outcomeStatus;
+        }
+
+        private static DateTime Day(string date)
+        {
+            return DateTime.ParseExact(date, "dd/MM/yyyy", CultureInfo.InvariantCulture);
         }
 
         public object GetOrganisation(string sessionID, out object data, out object error, out object outcomeStatus)
