@@ -51,10 +51,9 @@ namespace ConfigurationManagerStandIn
         public string IsConfigurationValid(ConfigurationMetaData localConfig)
         {
             string file = Path.Combine(folder, localConfig.PracticeCode + "." + localConfig.ControlSourceName + ".xml");
-            string text;
-            if (!File.Exists(file) || written.TryGetValue(file, out text) && text == File.ReadAllText(file))
-                File.WriteAllText(file, localConfig.LocalConfigurationObject);
-            text = File.ReadAllText(file);
+            string text = File.Exists(file) ? File.ReadAllText(file) : null, ours;
+            if (text == null || written.TryGetValue(file, out ours) && ours == text)
+                File.WriteAllText(file, text = localConfig.LocalConfigurationObject);
             XElement stored = XElement.Parse(text, LoadOptions.PreserveWhitespace);
             XElement sent = XElement.Parse(localConfig.LocalConfigurationObject, LoadOptions.PreserveWhitespace);
             IsCurrent(sent).Value = IsCurrent(stored).Value;

@@ -132,7 +132,8 @@ namespace EM_PACC
             if (data == null) return outcomeStatus;
             // Only the appointments from..to, both days included; none is outcome 3.
             XElement list = XElement.Parse((string)data);
-            list.Descendants("Appointment").Where(a => Day((string)a.Element("Date")) < Day(from) || Day((string)a.Element("Date")) > Day(to)).Remove();
+            DateTime first = Day(from), last = Day(to);
+            list.Descendants("Appointment").Where(a => { DateTime day = Day((string)a.Element("Date")); return day < first || day > last; }).Remove();
             if (list.Descendants("Appointment").Any()) data = list.ToString();
             else { data = null; error = "No appointments in the period"; outcomeStatus = 3; }
             return outcomeStatus;
