@@ -55,13 +55,13 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null; then
   for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null && break; sleep 0.1; done
 fi
 
-# Windows Forms tests need a display.
-if [ -z "${DISPLAY:-}" ]; then
-  d=$((100 + $$ % 800))
-  Xvfb :$d -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & pids+=($!)
-  export DISPLAY=:$d
-  # Ready before any test: a Windows Forms start without a display fails for the whole run.
-  for _ in $(seq 100); do [ -S /tmp/.X11-unix/X$d ] && break; sleep 0.1; done
+# Windows Forms tests need a display: the one named if it answers, else Xvfb on a free display
+# number, which it writes once it accepts clients (a Windows Forms start without one fails the run).
+if ! xwininfo -root >/dev/null 2>&1; then
+  Xvfb -displayfd 1 -screen 0 1280x1024x24 -nolisten tcp >"$scratch/display" 2>"$scratch/xvfb.log" & pids+=($!)
+  for _ in $(seq 100); do [ -s "$scratch/display" ] && break; sleep 0.1; done
+  export DISPLAY=:$(cat "$scratch/display")
+  xwininfo -root >/dev/null 2>&1 || { cat "$scratch/xvfb.log"; echo "0 passed, 1 failed"; exit 1; }
 fi
 
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
