@@ -8,9 +8,9 @@ namespace Evmeria.Business.Framework.Security
     {
         private static readonly byte[] salt = Encoding.ASCII.GetBytes("Lornelin.IM1.Salt");
 
-        // Same form as BaseControl's DecryptStringAES: base64 of [16-byte IV][AES-256-CBC, PKCS7
-        // ciphertext of the UTF-8 text]; the key is 32 bytes of Rfc2898DeriveBytes(key, salt above,
-        // 1000 iterations).
+        // Format (BaseControl's Obfuscation.DecryptStringAES reads it here too): base64 of [16-byte IV]
+        // [AES-256-CBC, PKCS7 ciphertext of the UTF-8 text]; the key is 32 bytes of
+        // Rfc2898DeriveBytes(key, salt above, 1000 iterations).
         public static string DecryptStringForThisMachineOnlyAES(string cipherText, string key)
         {
             byte[] data = Convert.FromBase64String(cipherText);
