@@ -9,10 +9,13 @@ namespace Tests
     {
         class CountingService : EvmeriaService
         {
-            public int Runs;
+            public int Runs, Throws, WorkMs;
             protected override void DoWork()
             {
                 Interlocked.Increment(ref Runs);
+                if (Interlocked.Decrement(ref Throws) >= 0)
+                    throw new System.InvalidOperationException("run failed");
+                Thread.Sleep(WorkMs);
                 base.DoWork();
             }
         }
@@ -42,6 +45,32 @@ namespace Tests
                 Thread.Sleep(500);
                 Assert.Equal(stopped, service.Runs);
             }
+        }
+
+        static void WaitForRuns(CountingService service, int runs)
+        {
+            for (int i = 0; i < 100 && service.Runs < runs; i++) Thread.Sleep(50);
+            Assert.True(service.Runs >= runs, "runs: " + service.Runs);
+        }
+
+        [Fact]
+        public void FailedRunIsRescheduledAndStopOrDisposeEndsRuns()
+        {
+            var service = new CountingService { TimerInterval = 100, Throws = 1, WorkMs = 400 };
+            service.StartService();
+            WaitForRuns(service, 2);        // the first run threw, the next one came all the same
+            service.StopService();          // during the second run
+            Thread.Sleep(800);
+            Assert.Equal(2, service.Runs);
+
+            service.WorkMs = 0;
+            service.TimerInterval = 300;
+            service.StartService();
+            WaitForRuns(service, 3);
+            Thread.Sleep(100);              // idle between runs
+            service.Dispose();
+            Thread.Sleep(800);
+            Assert.Equal(3, service.Runs);
         }
 
         [Fact]

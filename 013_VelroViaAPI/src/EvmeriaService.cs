@@ -45,6 +45,11 @@ namespace VelroVia.API
 					{
 						Logger.LogError(this.ToString(), x.InnerException.Message, true);
 					}
+					// An override that threw before base.DoWork() still schedules the next run.
+					if (m_running)
+					{
+						this.WorkComplete("WorkCompleteWithError for service, checking status before sleep");
+					}
 				}
 				Logger.LogInfo(this.ToString(), "dowork() complete and out of base class", false);
 			}
@@ -142,6 +147,7 @@ namespace VelroVia.API
         {
             try
             {
+                m_paused = false;
                 m_lastStarted = System.DateTime.Now;
                 // First run one second after start, not after a full TimerInterval.
                 m_timer.Interval = 1000; //1 second
@@ -217,8 +223,9 @@ namespace VelroVia.API
         {
             try
             {
-                // A run already in progress still restarts the timer when it completes, because
-                // WorkComplete checks only m_paused.
+                // Set as in PauseService, so a run already in progress does not restart the timer
+                // when it completes.
+                m_paused = true;
                 m_timer.Stop();
             }
             catch (System.Exception x)
@@ -235,17 +242,14 @@ namespace VelroVia.API
 		#region IDisposable Members
 
 		/// <summary>
-		/// Stops the service if it is running
+		/// Stops the service, running or idle, and releases its timer
 		/// </summary>
 		public void Dispose()
 		{
-			if (m_running == true)
-			{
-				//try to stop the service so it will not re run
-				//after you have disposed.. will happen if you call it
-				//while it is running...
-				this.StopService();
-			}
+			//stop the service so it will not re run
+			//after you have disposed, whether or not it is running
+			this.StopService();
+			m_timer.Dispose();
 		}
 
 		#endregion
