@@ -53,7 +53,7 @@ namespace Evmeria.API.EMIS.Common
             object changedPatient = null, retMsg = null, error = null;
             if (Login())
             {                  //dd/MM/yyyy HH:mm
-                m_emPACC.GetChangedPatients(m_emPACC.SessionID, since.ToString("dd/MM/yyyy HH:mm"), out changedPatient, out retMsg, out error);
+                m_emPACC.GetChangedPatients(m_emPACC.SessionID, since.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture), out changedPatient, out retMsg, out error);
                 if (Convert.ToInt32(error) == 1)
                 {
                     if (changedPatient != null)
@@ -133,7 +133,7 @@ namespace Evmeria.API.EMIS.Common
             object patientMedical = null, retMsg = null, error = null;
             if (Login())
             {
-                m_emPACC.GetChangedPatientsMR(m_emPACC.SessionID, since.ToString("dd/MM/yyyy HH:mm"), out patientMedical, out retMsg, out error);
+                m_emPACC.GetChangedPatientsMR(m_emPACC.SessionID, since.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture), out patientMedical, out retMsg, out error);
                 if (Convert.ToInt32(error) == 1)
                 {
                     if (patientMedical != null)
