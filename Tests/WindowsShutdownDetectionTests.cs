@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using WindowsShutdownDetection;
@@ -60,7 +61,7 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(log, "Microsoft-Windows-Winlogon"));
             int n = 0;
             foreach (var entry in new[] { new[] { logoff, "User Logoff Notification for Customer Experience Improvement Program" }, new[] { logon, "User Logon Notification for Customer Experience Improvement Program" } })
-                File.WriteAllText(Path.Combine(log, ++n + ".log"), "InstanceID: 700" + n + "\nEntryType: 4\nSource: Microsoft-Windows-Winlogon\nCategory: 0\nTimeGenerated: " + entry[0] + "\nReplacementStrings: 1\n" + entry[1] + "\0");
+                if (entry[0] != null) File.WriteAllText(Path.Combine(log, ++n + ".log"), "InstanceID: 700" + n + "\nEntryType: 4\nSource: Microsoft-Windows-Winlogon\nCategory: 0\nTimeGenerated: " + entry[0] + "\nReplacementStrings: 1\n" + entry[1] + "\0");
             var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { WorkingDirectory = pc, UseShellExecute = false };
             start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(root, "eventlog");
             app = Process.Start(start);
@@ -72,12 +73,25 @@ namespace Tests
             return File.ReadAllLines(record);
         }
 
-        static string MapState()
+        static string XWinInfo(string args)
         {
-            var xwininfo = Process.Start(new ProcessStartInfo("xwininfo", "-name \"" + Title + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            var xwininfo = Process.Start(new ProcessStartInfo("xwininfo", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             string info = xwininfo.StandardOutput.ReadToEnd();
             xwininfo.WaitForExit();
-            return info.Split('\n').FirstOrDefault(l => l.Contains("Map State"));
+            return info;
+        }
+
+        static string MapState()
+        {
+            return XWinInfo("-name \"" + Title + "\"").Split('\n').FirstOrDefault(l => l.Contains("Map State"));
+        }
+
+        // Other top-level windows of the form's X client (same id bits above the client mask) that are on screen.
+        static int OtherWindowsShown()
+        {
+            long form = Convert.ToInt64(Regex.Match(XWinInfo("-name \"" + Title + "\""), "Window id: (0x[0-9a-f]+)").Groups[1].Value, 16);
+            return Regex.Matches(XWinInfo("-root -children"), @"^\s+(0x[0-9a-f]+)", RegexOptions.Multiline).Cast<Match>().Select(m => Convert.ToInt64(m.Groups[1].Value, 16))
+                .Count(id => id != form && (id & ~0x1FFFFFL) == (form & ~0x1FFFFFL) && XWinInfo("-id " + id).Contains("IsViewable"));
         }
 
         static string Time(int day, int hour, int minute)
@@ -95,15 +109,17 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("20261214180000000", "20261215080500000", true)]   // logon 14 h 5 min after a logoff the day before
-        [InlineData("20261214180000000", "20261215082500000", false)]  // the minutes part of the gap is 25
+        [InlineData("20261214180000000", "20261215082500000", true)]   // logged off overnight: 14 h 25 min
+        [InlineData("20261214235800000", "20261215000300000", false)]  // a 5-minute restart across midnight
         [InlineData("20261215070000000", "20261215070500000", false)]  // both on the same day
-        public void ReminderShowsOnlyWhenLogonFollowsLogoffOnAnotherDayWithinTheMinutesRule(string logoff, string logon, bool shown)
+        [InlineData("20261214180000000", null, false)]                 // no logon found: no reminder, no error box
+        public void ReminderShowsOnlyWhenLoggedOffTenMinutesOrMoreAcrossMidnight(string logoff, string logon, bool shown)
         {
             Start(logoff, logon);
             Reports(1);
             Thread.Sleep(1500);
             Assert.Contains(shown ? "IsViewable" : "IsUnMapped", MapState());
+            Assert.Equal(0, OtherWindowsShown());
         }
 
         [Fact]

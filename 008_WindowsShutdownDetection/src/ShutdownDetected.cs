@@ -43,13 +43,12 @@ namespace WindowsShutdownDetection
                 IMKeyDeliveryService.IMKeyDeliveryService s = new IMKeyDeliveryService.IMKeyDeliveryService();
                 bool success = true;
                 string returnstr = s.ReportInstallResult(GetNacsCode(), GetSystemId(), FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion + " - WSD", success, "LastLogOff:" + logoff + Environment.NewLine + "LastLogOn:" + logon);
-                // The first ten characters hold the date part when the short date format is ten
-                // characters long, so a mismatch means the last logoff and the last logon fall on
-                // different days.
-                if (logoff.Substring(0, 10) != logon.Substring(0, 10))
+                // Both times must have been found and fall on different days; the reminder shows
+                // when the PC stayed logged off for ten minutes or more across midnight.
+                DateTime logoffpc, logonpc;
+                if (DateTime.TryParse(logoff, out logoffpc) && DateTime.TryParse(logon, out logonpc) && logoffpc.Date != logonpc.Date)
                 {
-                    DateTime logoffpc = DateTime.Parse(logoff);
-                    if (DateTime.Parse(logon).Subtract(logoffpc).Minutes < 10)
+                    if (logonpc.Subtract(logoffpc).TotalMinutes >= 10)
                     {
                         label1.Text = logonmessage;
                         this.Show();
@@ -114,7 +113,7 @@ namespace WindowsShutdownDetection
             timer1.Stop();
             IMKeyDeliveryService.IMKeyDeliveryService s = new IMKeyDeliveryService.IMKeyDeliveryService();
             bool success = true;
-            string returnstr = s.ReportInstallResult(GetNacsCode(), 0, FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion + " - WSD", success, "PC started");
+            string returnstr = s.ReportInstallResult(GetNacsCode(), 0, FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion + " - WSD", success, "PC SHUT DOWN");
             systemShutdown = false;
 
             if (DialogResult.Yes == MessageBox.Show("You are attempting to shutdown or log off this PC which has" + Environment.NewLine + "Evmeria Medical Software installed. If this is intentional, please" + Environment.NewLine + "be sure to log back on to the machine as soon as possible" + Environment.NewLine + "as the software is designed to run outside of normal practice hours." + Environment.NewLine + Environment.NewLine + "If you have any problems or questions, please contact the support team on:" + Environment.NewLine + "Telephone: 0100 000 0000" + Environment.NewLine + "Email: support@vendor.example" + Environment.NewLine + Environment.NewLine + "Do you want to continue closing the application?", "Evmeria Medical Systems IM software shutdown detected", MessageBoxButtons.YesNo))
@@ -306,13 +305,15 @@ namespace WindowsShutdownDetection
             {
                 if (EventLog.SourceExists("System"))
                 {
-                    EventLog eventLog = new EventLog();
-                    eventLog.Source = "System";
-                    eventLog.Log = "System";
+                    using (EventLog eventLog = new EventLog())
+                    {
+                        eventLog.Source = "System";
+                        eventLog.Log = "System";
 
-                    var events = eventLog.Entries.Cast<EventLogEntry>().Where(x => x.Source == "Microsoft-Windows-Winlogon" && (x.Message.ToString().ToLower().Contains("user log-on") || x.Message.ToString().ToLower().Contains("user logon")));
-                    var last = events.LastOrDefault();
-                    return last.TimeGenerated.ToString();
+                        var events = eventLog.Entries.Cast<EventLogEntry>().Where(x => x.Source == "Microsoft-Windows-Winlogon" && (x.Message.ToString().ToLower().Contains("user log-on") || x.Message.ToString().ToLower().Contains("user logon")));
+                        var last = events.LastOrDefault();
+                        return last.TimeGenerated.ToString();
+                    }
                 }
                 else
                 {
@@ -331,13 +332,15 @@ namespace WindowsShutdownDetection
             {
                 if (EventLog.SourceExists("System"))
                 {
-                    EventLog eventLog = new EventLog();
-                    eventLog.Source = "System";
-                    eventLog.Log = "System";
+                    using (EventLog eventLog = new EventLog())
+                    {
+                        eventLog.Source = "System";
+                        eventLog.Log = "System";
 
-                    var events = eventLog.Entries.Cast<EventLogEntry>().Where(x => x.Source == "Microsoft-Windows-Winlogon" && (x.Message.ToString().ToLower().Contains("user log-off") || x.Message.ToString().ToLower().Contains("user logoff")));
-                    var last = events.LastOrDefault();
-                    return last.TimeGenerated.ToString();
+                        var events = eventLog.Entries.Cast<EventLogEntry>().Where(x => x.Source == "Microsoft-Windows-Winlogon" && (x.Message.ToString().ToLower().Contains("user log-off") || x.Message.ToString().ToLower().Contains("user logoff")));
+                        var last = events.LastOrDefault();
+                        return last.TimeGenerated.ToString();
+                    }
                 }
                 else
                 {
