@@ -9,8 +9,12 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Evmeria.Lornelin.IM1.EMIS.BulkDataLoader;
+using Evmeria.Lornelin.IM1.EMIS.Obfuscation;
 using Evmeria.Lornelin.Service.CommonData;
 using Npgsql;
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Security;
 using Xunit;
 
 namespace Tests
@@ -175,6 +179,39 @@ namespace Tests
 
             Assert.Equal(storedAfter, Setting(source, "LASTBATCH"));
             Assert.Equal(liveRows.ToString(), Query("SELECT count(*) FROM im1web.\"Coding_ClinicalCode\"").Single());
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void CryptoHelperDecryptsAMessageOfIndeterminateLength(bool compressed)
+        {
+            string key = Directory.GetFiles(Path.Combine(batches.Dir, "keys"), "*.asc", SearchOption.AllDirectories).Single();
+            PgpPublicKey publicKey;
+            using (Stream s = File.OpenRead(key))
+                publicKey = new PgpSecretKeyRingBundle(PgpUtilities.GetDecoderStream(s)).GetKeyRings().Cast<PgpSecretKeyRing>()
+                    .SelectMany(r => r.GetSecretKeys().Cast<PgpSecretKey>()).Select(k => k.PublicKey).Last(k => k.IsEncryptionKey);
+            var generator = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Aes256, new SecureRandom(), true);
+            generator.AddMethod(publicKey);
+            byte[] text = Encoding.ASCII.GetBytes("\"101\",\"Asthma\"\r\n");
+            var inner = new MemoryStream();
+            using (Stream data = compressed ? new PgpCompressedDataGenerator(CompressionAlgorithmTag.Zip).Open(inner) : inner)
+            using (Stream literal = new PgpLiteralDataGenerator().Open(data, PgpLiteralData.Binary, "1-5.csv", text.Length, DateTime.UtcNow))
+                literal.Write(text, 0, text.Length);
+            byte[] plain = inner.ToArray();
+            var message = new MemoryStream();
+            using (Stream encrypted = generator.Open(message, plain.Length))
+                encrypted.Write(plain, 0, plain.Length);
+            // The encrypted packet's header (tag 9, one length byte: 16 + 2 + plain) made one of indeterminate length, as older encoders write it.
+            byte[] bytes = message.ToArray();
+            int header = bytes.Length - plain.Length - 18 - 2;
+            Assert.Equal(0xA4, bytes[header]);
+            bytes = bytes.Take(header).Concat(new byte[] { 0xA7 }).Concat(bytes.Skip(header + 2)).ToArray();
+            string output = Path.Combine(batches.Dir, "plain" + compressed);
+
+            using (Stream s = File.OpenRead(key))
+                new CryptoHelper(new LoadConfiguration { GpgPrivateKeyPath = key }).DecryptPgpData(new MemoryStream(bytes), output, s, batches.Env["PASSPHRASE"]);
+            Assert.Equal(text, File.ReadAllBytes(output));
         }
 
         class LoadConfiguration : Evmeria.Lornelin.IM1.EMIS.Common.IConfiguration

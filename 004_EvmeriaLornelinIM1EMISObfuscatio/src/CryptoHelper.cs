@@ -122,10 +122,8 @@ namespace Evmeria.Lornelin.IM1.EMIS.Obfuscation
             }
 
             PgpObjectFactory decryptedDataFactory = null;
-            using (Stream dataStream = publicKeyEncryptedData.GetDataStream(privateKey))
-            {
-                decryptedDataFactory = new PgpObjectFactory(dataStream);
-            }
+            // The factory reads the data stream as the message is read below; it ends with the input stream.
+            decryptedDataFactory = new PgpObjectFactory(publicKeyEncryptedData.GetDataStream(privateKey));
 
             PgpObject actualMessage = decryptedDataFactory.NextPgpObject();
 
@@ -133,10 +131,8 @@ namespace Evmeria.Lornelin.IM1.EMIS.Obfuscation
             {
                 PgpCompressedData compressedData = (PgpCompressedData)actualMessage;
                 PgpObjectFactory decompressedDataFactory = null;
-                using (Stream compressedStream = compressedData.GetDataStream())
-                {
-                    decompressedDataFactory = new PgpObjectFactory(compressedStream);
-                }
+                // Read below as the data stream is; closing it first would close that stream too.
+                decompressedDataFactory = new PgpObjectFactory(compressedData.GetDataStream());
 
                 actualMessage = decompressedDataFactory.NextPgpObject();
 
