@@ -118,14 +118,14 @@ namespace Tests
         }
 
         /// <summary>Runs the controller once through the start in a folder of its own; returns its log.</summary>
-        string Run(string lastBatch, string runInHour, out int source)
+        string Run(string lastBatch, string runInHour, out int source, string remote = "sftp")
         {
             NewIm1Web();
-            string work = Path.Combine(batches.Dir, "work" + lastBatch + runInHour);
+            string work = Path.Combine(batches.Dir, "work" + lastBatch + runInHour + remote);
             Directory.CreateDirectory(work);
             source = CommonDataTests.NewSource("EmisControlTests",
                 "HOST", "127.0.0.1", "PORT", "2222", "USERNAME", Environment.UserName,
-                "SFTPPPKFILEPATH", Environment.GetEnvironmentVariable("EVM_SSH_KEY"), "REMOTEDIRECTORY", Path.Combine(batches.Dir, "sftp"),
+                "SFTPPPKFILEPATH", Environment.GetEnvironmentVariable("EVM_SSH_KEY"), "REMOTEDIRECTORY", Path.Combine(batches.Dir, remote),
                 "LOCALDESTINATIONDIRECTORY", Path.Combine(work, "in"), "LOCALEXTRACTIONDIRECTORY", Path.Combine(work, "in"),
                 "ARCHIVEFILES", "true", "LOCALARCHIVEDIRECTORY", Path.Combine(work, "archive"),
                 "PASSPHRASE", Encrypt(batches.Env["PASSPHRASE"]), "GPGEXEPATH", "/usr/bin/gpg", "BLOCKS", "2", "BULKLOADBLOCKS", "4",
@@ -179,6 +179,22 @@ namespace Tests
 
             Assert.Equal(storedAfter, Setting(source, "LASTBATCH"));
             Assert.Equal(liveRows.ToString(), Query("SELECT count(*) FROM im1web.\"Coding_ClinicalCode\"").Single());
+        }
+
+        [Fact]
+        public void ControllerTakesZipBatchesNamedByRangeAndDate()
+        {
+            // {BatchStart}-{BatchEnd}_{YYYYMMDDHHMMSS}.zip: the inline path decrypts 1-5, gpg the signed 6-9.
+            Directory.CreateDirectory(Path.Combine(batches.Dir, "zip"));
+            File.Copy(Path.Combine(batches.Dir, "sftp", "1-5_Coding_ClinicalCode_20240102030405.csv.gpg"), Path.Combine(batches.Dir, "zip", "1-5_20240102030405.zip.gpg"));
+            File.Copy(Path.Combine(batches.Dir, "sftp", "6-9_Coding_ClinicalCode_20240103030405.csv.gpg"), Path.Combine(batches.Dir, "zip", "6-9_20240103030405.zip.gpg"));
+            int source;
+            Run("0", "-1", out source, "zip");
+
+            Assert.True(File.Exists(Path.Combine(batches.Dir, "work0-1zip", "in", "1-5_20240102030405.zip")));
+            Assert.True(File.Exists(Path.Combine(batches.Dir, "work0-1zip", "in", "6-9_20240103030405.zip")));
+            Assert.Equal("9", Setting(source, "LASTBATCH"));
+            Assert.Equal(new DateTime(2024, 1, 3, 3, 4, 5), DateTime.Parse(Setting(source, "LASTLOADED")));
         }
 
         [Theory]

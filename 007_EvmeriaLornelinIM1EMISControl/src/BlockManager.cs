@@ -81,7 +81,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                     GpgInterface.ExePath = conf.GpgExePath;
 
                     string src = fls[idx];
-                    string dest = fls[idx].TrimEnd(".gpg".ToCharArray());
+                    string dest = Path.ChangeExtension(fls[idx], null);
 
                     GpgDecrypt decrypt = new GpgDecrypt(src, dest, conf.PassPhrase,conf.GpgPrivateKeyPath);
                     decrypt.SynchronizationContext = SynchronizationContext.Current;
@@ -161,7 +161,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                     LogWriter.LogInfomationMsg("Entering Inline DecryptPayload", string.Format("{0} - DecryptionRange: {1}-{2}", this.controlSource, from.ToString(), to.ToString()));
 
                     string src = fls[i];
-                    string dest = fls[i].TrimEnd(".gpg".ToCharArray());
+                    string dest = Path.ChangeExtension(fls[i], null);
 
                     try
                     {
