@@ -239,6 +239,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
             }
             catch(Exception err)
             {
+                success = false;
                 LogWriter.Log(string.Format("ERROR: {0} ", err.ToString()), controlSource, EventLogEntryType.Error); 
             }
             return success;
@@ -248,15 +249,15 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
         {
             // Retrieve the original delegate from AsyncState object
             AsynchDel del = (AsynchDel) ((System.Runtime.Remoting.Messaging.AsyncResult)res).AsyncDelegate;
-            // Callbacks run concurrently, so a plain increment could lose a count and the counters
-            // would never match.
-            Interlocked.Increment(ref numberOfReturnedThreads);
             // Returns StartProcess's value. A false sets IsInError, which nothing resets.
             var success = del.EndInvoke(res);
             if(!success)
             {
                 isInError = true;
             }
+            // Callbacks run concurrently, so a plain increment could lose a count and the counters
+            // would never match. Counted after IsInError is set, so a caller sees it once complete.
+            Interlocked.Increment(ref numberOfReturnedThreads);
             LogWriter.LogInfomationMsg(string.Format("{0} threads have returned. This thread had a success value of {1}", numberOfReturnedThreads, success.ToString()), controlSource);
         }
 
