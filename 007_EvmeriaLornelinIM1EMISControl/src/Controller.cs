@@ -184,6 +184,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                         SetConfiguration(conf, reader.GetString(reader.GetOrdinal("Name")).ToUpper(), reader.GetString(reader.GetOrdinal("Value")));
                     }
                 }
+                reader.Close();
                 CheckConfigurationIsCurrent(conf);
                 //A run without a new batch saves back the batch and date it started with.
                 batchNumberToStore = conf.LastBatch;

@@ -41,7 +41,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                 // index outside dirs throws to the outer catch before any file loads.
                 for (var i = from; i < to; i++)
                 {
-                    tmp.Append(dirs[i] + " \\r\\n");
+                    tmp.Append(dirs[i] + " \r\n");
                     // Only top-level files are taken, sorted by full path within each folder;
                     // folders follow the order of dirs.
                     foreach (var d in Directory.GetFiles(dirs[i]).OrderBy(f => f))

@@ -369,7 +369,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                                     }
                                     else if (sErrorLines.Count < 5)
                                     {
-                                        sErrorLines.Add(lineCount.ToString());
+                                        sErrorLines.Add(startLine.ToString());
                                     }
 
                                     errors = true;
