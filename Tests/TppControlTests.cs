@@ -165,6 +165,16 @@ namespace Tests
         }
 
         [Fact]
+        public void FolderWithoutManifestHoldingASubfolderDoesNotStopTheLoad()
+        {
+            Put("bulk");
+            Put("partial", "SREvent.csv", "RowIdentifier\n1\n");
+            Put("partial/Oddfiles", "odd.csv", "x\n");
+            Run(Settings());
+            Assert.Equal(new[] { "3" }, Sql("tpp_test", "SELECT count(*) FROM im1tpp.\"SRPatient\""));
+        }
+
+        [Fact]
         public void ManifestNamesMatchWithoutCaseAndOnlyNOrYLoads()
         {
             Put("bulk", "SRManifest.csv", "FileName,IsDelta,DateExtractFrom,DateExtractTo,FileDate\nsrpatient,N,,,20240117_0100\nSRCode,X,,,20240117_0100\n");

@@ -227,8 +227,10 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                         // still list names and sizes.
                         var FilesInformation = GetFileInformation(folder);
                         Directory.GetFiles(folder).ToList().ForEach(File.Delete);
-                        // The recursive delete also removes anything beneath the folder.
-                        Directory.Delete(folder, true);
+                        // A folder that still holds subfolders is kept, so each listed subfolder is
+                        // checked in its turn; CleanStrategicReportSubDir removes it once emptied.
+                        if (Directory.GetDirectories(folder).Length == 0)
+                            Directory.Delete(folder, true);
                         LogWriter.Log(string.Format("The following files have been deleted from the folder {0}\r\n {1}", folder, FilesInformation), logSrc, EventLogEntryType.Warning);
                     }
                 }
