@@ -202,6 +202,7 @@ namespace Evmeria.Lornelin.IM1.TPP.Control
                         }
                         catch (Exception ex)
                         {
+                            status.IsInError = true;
                             LogWriter.Log(
                                string.Format(
                                    "Shredding LoadData Exception - TPP.Control.Controller: {0} \r\nSourceID: {1}\r\nException: {2}",
