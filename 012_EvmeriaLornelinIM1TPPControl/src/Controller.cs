@@ -56,6 +56,7 @@ namespace Evmeria.Lornelin.IM1.TPP.Control
                 }
                
             }
+            dReader.Close();
 
             CheckConfigurationIsCurrent(c);
             SaveServerConfigurationUpdate(c);
