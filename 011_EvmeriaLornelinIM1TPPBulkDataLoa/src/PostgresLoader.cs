@@ -616,11 +616,11 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                     {
                         conn.Open();
                         cmd.ExecuteNonQuery();
-                        LogWriter.Log(string.Format("Ran {0}", cmd), logSrc, EventLogEntryType.Warning);
+                        LogWriter.Log(string.Format("Ran {0}", cmd.CommandText), logSrc, EventLogEntryType.Warning);
                     }
                     catch (Exception Ex)
                     {
-                        LogWriter.Log("Trunstg Error: when running " + cmd + Ex, logSrc, EventLogEntryType.Error);
+                        LogWriter.Log("Trunstg Error: when running " + cmd.CommandText + Ex, logSrc, EventLogEntryType.Error);
                         throw;
                     }
                 }

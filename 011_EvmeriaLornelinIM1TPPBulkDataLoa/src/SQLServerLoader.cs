@@ -442,11 +442,11 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                             {
                                 datesCon.Open();
                                 cmd.ExecuteNonQuery();
-                                LogWriter.Log(string.Format("Ran {0}", cmd), logSrc, EventLogEntryType.Warning);
+                                LogWriter.Log(string.Format("Ran {0}", cmd.CommandText), logSrc, EventLogEntryType.Warning);
                             }
                             catch (Exception ex)
                             {
-                                LogWriter.Log("Trunstg Error: when running " + cmd + ex, logSrc, EventLogEntryType.Critical);
+                                LogWriter.Log("Trunstg Error: when running " + cmd.CommandText + ex, logSrc, EventLogEntryType.Critical);
                                 throw;
                             }
                         }
