@@ -78,9 +78,17 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                 try
                 {
                     XmlDocument document = GetXMLConfigurationDocument();
-                    // Unlike the getter, this does not retry after lowercasing. A missing node or
-                    // timestamp attribute is only logged, and nothing is saved.
+                    // As in the getter, a file with capitalised tag names is lowercased and read
+                    // again, and a missing timestamp attribute is added.
                     XmlNode node = document.SelectSingleNode("/tppim1/candataload");
+                    if (node == null)
+                    {
+                        SetXPathToLowerCase();
+                        document = GetXMLConfigurationDocument();
+                        node = document.SelectSingleNode("/tppim1/candataload");
+                    }
+                    if (node.Attributes["timestamp"] == null)
+                        node.Attributes.Append(document.CreateAttribute("timestamp"));
                     node.InnerText = value.ToString();
                     node.Attributes["timestamp"].Value = System.DateTime.Now.ToString();
                     document.Save(configFilePath);
