@@ -97,8 +97,8 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                         }
                     }
 
-                    // The table is created under SrDds{PracticeCode}, with the file name
-                    // bracket-escaped the same way as the columns.
+                    // The table is created under dbo, where the bulk copy's unqualified name finds
+                    // it, with the file name bracket-escaped the same way as the columns.
                     string sql = string.Format(SQLScripts.CreateDynStage, conf.PracticeCode, string.Format("[{0}]", dynamicTable.Replace("]", "]]")), columnStructureSb);
 
                     LogWriter.Log(string.Format("About to create DynamicStageTable: {0}", dynamicTable), logSrc, EventLogEntryType.SuccessAudit);
