@@ -156,5 +156,13 @@ namespace Tests
             Assert.Contains("WebServiceN3 result: ERROR", log);
             Assert.DoesNotContain("WAIT", log);
         }
+
+        [Fact]
+        public void DashRetriesArgumentGivesThatManyRetries()
+        {
+            Configure("127.0.0.1:" + port + "/IMKeyDelivery/", "127.0.0.1:" + Loopback.FreePort() + "/IMKeyDelivery/");   // the first service only
+            Run("9.9.9.9", "-RETRIES=1");
+            Assert.Contains("WebService result: 0 attempt(s) remaining", log);
+        }
     }
 }

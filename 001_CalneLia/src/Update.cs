@@ -111,9 +111,9 @@ namespace CalneLia
                 {
                     try
                     {
-                        // "retries=5" parses directly. "/retries=5" first becomes "/5", which
-                        // int.Parse rejects, so the catch strips "/retries=" instead and gets 5.
-                        retries = int.Parse(arg.ToLower().Replace("retries=", ""));
+                        // "retries=5" parses directly, and "-retries=5" once its dash is trimmed. "/retries=5"
+                        // first becomes "/5", which int.Parse rejects, so the catch strips "/retries=" and gets 5.
+                        retries = int.Parse(arg.ToLower().Replace("retries=", "").TrimStart('-'));
                     }
                     catch
                     {
