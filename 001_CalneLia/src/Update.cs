@@ -1856,7 +1856,7 @@ namespace CalneLia
                 {
                     ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
                     ManagementObjectCollection collection = searcher.Get();
-                    string username = (string)collection.Cast<ManagementBaseObject>().First()["UserName"];
+                    string username = ((string)collection.Cast<ManagementBaseObject>().First()["UserName"]).Split('\\').Last();
 
                     File.WriteAllBytes("C:\\Users\\" + username + "\\AppData\\Roaming\\postgresql" + "\\pgpass.conf", Properties.Resources.pg);
                 }
