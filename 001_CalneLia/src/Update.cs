@@ -175,8 +175,8 @@ namespace CalneLia
 
                     writeOutLETODllsExes();
                     // Each OLDrunPostGresSQL call writes its statement to the named .sql file and
-                    // starts psql against acrweb without waiting. SUCCESS in the log means psql
-                    // was launched; psql's own outcome is not read.
+                    // runs psql against acrweb to its end. SUCCESS in the log means psql
+                    // was run; psql's own outcome is not read.
                     OLDrunPostGresSQL("", "ALTER TABLE public.\"PRACTICE\" ADD COLUMN \"DATA_TOLERANCE\" timestamp;", "C:\\EvmeriaShared\\SelvoTo\\InstallScripts\\Add_Col_DATA_TOLERANCE.sql", "acrweb");
                     OLDrunPostGresSQL("", "ALTER TABLE public.\"PRACTICE\" ADD COLUMN \"READY_TO_RUN\" bit(1)", "C:\\EvmeriaShared\\SelvoTo\\InstallScripts\\Add_Col_READY_TO_RUN.sql", "acrweb");
                     // PostgreSQL allows only one primary key per table. The old PK_CONTACT is
@@ -1844,7 +1844,7 @@ namespace CalneLia
         /// Runs a script through psql as postgres with -w, which never prompts for a password. When
         /// filePath is empty, pgSqlCmd is written to pgSqlCmdFile first. pgpass.conf is written
         /// beforehand so psql can find a password. Under SYSTEM, it goes into the roaming folder of
-        /// the user WMI reports as logged on. psql is started and not waited on.
+        /// the user WMI reports as logged on. psql is waited on, so the scripts run in call order.
         /// </summary>
         void OLDrunPostGresSQL(string filePath, string pgSqlCmd, string pgSqlCmdFile, string dbname)
         {
@@ -1905,6 +1905,7 @@ namespace CalneLia
                     procStartInfo.Arguments = "/c \"\"" + psqlExe + "\" -d " + dbname + " -U postgres -w -f \"" + logMessage + "\"\"";
                     procStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     Process myProc = System.Diagnostics.Process.Start(procStartInfo);
+                    myProc.WaitForExit();
 
                     Logging("pgSQLfile", "SUCCESS " + logMessage, true, true);
                 }
