@@ -3309,9 +3309,9 @@ namespace CalneLia
                         if (howMany >= 2)
                         {
                             var regexStr = new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape("EnableEventLogging"));
-                            // Regex.Replace with a count of 1 renames only the first
-                            // EnableEventLogging in the file.
-                            line = regexStr.Replace(line, "EnableFileLogging", 1);
+                            // Regex.Replace with a count of 1, starting at the second match,
+                            // renames only the second EnableEventLogging in the file.
+                            line = regexStr.Replace(line, "EnableFileLogging", 1, matches[1].Index);
                         }
                         else
                         {
