@@ -3252,7 +3252,7 @@ namespace CalneLia
                         line = line.Replace("<startup>", "<startup useLegacyV2RuntimeActivationPolicy=\"true\">");
                         startUpChange = true;
                     }
-                    else if (line.ToLower().Contains("<startup useLegacyV2RuntimeActivationPolicy=\"true\">"))
+                    else if (line.ToLower().Contains("<startup uselegacyv2runtimeactivationpolicy=\"true\">"))
                     {
                         Logging("updateRegulatorConfig", "<startup> replacement not required", true);
                     }
