@@ -1314,7 +1314,7 @@ namespace CalneLia
                 }
 
                 // _Temp is removeFile's parking folder for files that cannot be deleted.
-                if (!Directory.Exists(outputDir + "\\_Temp"))
+                if (Directory.Exists(outputDir) && !Directory.Exists(outputDir + "\\_Temp"))
                 {
                     Directory.CreateDirectory(outputDir + "\\_Temp");
                 }
