@@ -3856,6 +3856,7 @@ namespace CalneLia
                         }
 
                     }
+                    file.Close();
 
 
                 }
