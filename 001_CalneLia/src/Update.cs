@@ -608,7 +608,7 @@ namespace CalneLia
                 if (File.Exists(filePath))
                 {
                     string line;
-                    System.IO.StreamReader file = new System.IO.StreamReader(filePath);
+                    using (System.IO.StreamReader file = new System.IO.StreamReader(filePath))
                     while ((line = file.ReadLine()) != null)
                     {
                         if (line.ToLower().Contains("clinicalsystemsid="))
@@ -621,7 +621,6 @@ namespace CalneLia
                             ClinSysID = int.Parse(line.ToLower().Replace("clinicalsystemsid=", ""));
                         }
                     }
-                    file.Close();
                     if (ClinSysID == 0)
                     {
                         Logging("ClinSysID", "Not found in " + filePath, true);
@@ -652,7 +651,7 @@ namespace CalneLia
                     if (File.Exists(filePath))
                     {
                         string line;
-                        System.IO.StreamReader file = new System.IO.StreamReader(filePath);
+                        using (System.IO.StreamReader file = new System.IO.StreamReader(filePath))
                         while ((line = file.ReadLine()) != null)
                         {
                             if (line.ToLower().Contains("clinicalsystemsid="))
@@ -660,7 +659,6 @@ namespace CalneLia
                                 ClinSysID = int.Parse(line.ToLower().Replace("clinicalsystemsid=", ""));
                             }
                         }
-                        file.Close();
                         if (ClinSysID == 0)
                         {
                             Logging("ClinSysID", "Not found in " + filePath, true);
