@@ -2890,6 +2890,7 @@ namespace CalneLia
                 {
                     
                     TcpClient client = new TcpClient(IP, port);
+                    client.Close();
 
                     results += IP.Replace("www.im-services", "").Replace("10.207.118","") + "(OK) ";
                     Logging("telnetIPs", IP + " - OK", true);
