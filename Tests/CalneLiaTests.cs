@@ -31,7 +31,7 @@ namespace Tests
 
         public CalneLiaTests()
         {
-            string bin = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("Tests", "bin"), Path.Combine("001_CalneLia", "bin"));
+            string bin = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("Tests", "bin"), Path.Combine("CalneLia", "bin"));
             string app = Directory.CreateDirectory(Path.Combine(dir, "app")).FullName;
             foreach (string f in Directory.GetFiles(bin)) File.Copy(f, Path.Combine(app, Path.GetFileName(f)));
             current = AssemblyName.GetAssemblyName(Path.Combine(app, "CalneLia.exe")).Version.ToString();

@@ -90,7 +90,7 @@ namespace Tests
                 new NpgsqlCommand("DROP DATABASE IF EXISTS " + Db, conn).ExecuteNonQuery();
                 new NpgsqlCommand("CREATE DATABASE " + Db, conn).ExecuteNonQuery();
             }
-            Query(File.ReadAllText(Path.Combine(Root, "010_EvmeriaLornelinIM1EMISBulkDataLo", "im1web_Schema_Config.sql")));
+            Query(File.ReadAllText(Path.Combine(Root, "Evmeria.Lornelin.IM1.EMIS.BulkDataLoader", "im1web_Schema_Config.sql")));
         }
 
         static List<string> Query(string sql)
@@ -134,7 +134,7 @@ namespace Tests
                 "KEYMASTERWEBSERVICE", batches.KeyMaster, "ISCURRENT", "true", "LASTBATCH", lastBatch, "LASTLOADED", "2024-01-01 00:00:00");
             var start = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" Evmeria.Lornelin.IM1.EMIS.Control.Controller EmisControlTests {2}",
                 Path.Combine(Root, "Evmeria.Lornelin.Service.Control", "bin", "Debug", "net48", "Evmeria.Lornelin.Service.Control.exe"),
-                Path.Combine(Root, "007_EvmeriaLornelinIM1EMISControl", "bin", "Debug", "net48", "Evmeria.Lornelin.IM1.EMIS.Control.dll"), source))
+                Path.Combine(Root, "Evmeria.Lornelin.IM1.EMIS.Control", "bin", "Debug", "net48", "Evmeria.Lornelin.IM1.EMIS.Control.dll"), source))
                 { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = work };
             using (Process p = Process.Start(start))
             {

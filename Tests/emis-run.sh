@@ -40,7 +40,7 @@ out = subprocess.run(['openssl', 'enc', '-aes-256-cbc', '-K', key.hex(), '-iv', 
 print(base64.b64encode(iv + out).decode())
 PY
 }
-$pg -c "DROP DATABASE IF EXISTS emis_im1web" -c "CREATE DATABASE emis_im1web" && $pg -d emis_im1web -f "$root/010_EvmeriaLornelinIM1EMISBulkDataLo/im1web_Schema_Config.sql" || exit 1
+$pg -c "DROP DATABASE IF EXISTS emis_im1web" -c "CREATE DATABASE emis_im1web" && $pg -d emis_im1web -f "$root/Evmeria.Lornelin.IM1.EMIS.BulkDataLoader/im1web_Schema_Config.sql" || exit 1
 $pg -Atc "SELECT 1 FROM pg_database WHERE datname = 'edtv2'" | grep -q 1 || $pg -c "CREATE DATABASE edtv2"
 $pg -d edtv2 -Atc "SELECT to_regclass('sourceconfiguration') IS NULL" | grep -q t && $pg -d edtv2 -f "$root/Evmeria.Lornelin.Service.CommonData/EDTV2_Schema.sql"
 hour=-1; [ "${1:-}" = hour ] && hour=$(printf %02d $(( ($(date +%-H) + 12) % 24 )))
@@ -67,7 +67,7 @@ echo "== configuration rows of source $sid"
 $pg -d edtv2 -c "SELECT Name, Value FROM SourceConfiguration WHERE SourceID = $sid ORDER BY ConfigurationID"
 echo "== the start (log without the loader's completion polls: $run/control.log)"
 (cd "$run/work" && mono "$root/Evmeria.Lornelin.Service.Control/bin/Debug/net48/Evmeria.Lornelin.Service.Control.exe" \
-  "$root/007_EvmeriaLornelinIM1EMISControl/bin/Debug/net48/Evmeria.Lornelin.IM1.EMIS.Control.dll" Evmeria.Lornelin.IM1.EMIS.Control.Controller IM1-EMIS-sFTP "$sid") > "$run/control.log" 2>&1
+  "$root/Evmeria.Lornelin.IM1.EMIS.Control/bin/Debug/net48/Evmeria.Lornelin.IM1.EMIS.Control.dll" Evmeria.Lornelin.IM1.EMIS.Control.Controller IM1-EMIS-sFTP "$sid") > "$run/control.log" 2>&1
 grep -v "The number of returned threads is" "$run/control.log"
 echo "== loaded (emis_im1web)"
 $pg -d emis_im1web -c 'SELECT * FROM im1web."Coding_ClinicalCode" ORDER BY 1' -c 'SELECT * FROM im1web."stgCoding_ClinicalCode" ORDER BY 1' \

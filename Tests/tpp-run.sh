@@ -32,7 +32,7 @@ out = subprocess.run(['openssl', 'enc', '-aes-256-cbc', '-K', key.hex(), '-iv', 
 print(base64.b64encode(iv + out).decode())
 PY
 }
-scripts=$root/011_EvmeriaLornelinIM1TPPBulkDataLoa/TPPConfigurationScripts
+scripts=$root/Evmeria.Lornelin.IM1.TPP.BulkDataLoader/TPPConfigurationScripts
 $pg -c "DROP DATABASE IF EXISTS tpp_im1" -c "CREATE DATABASE tpp_im1" && $pg -d tpp_im1 -f "$scripts/im1tpp_Schema_Config.sql" -f "$scripts/newtables.sql" || exit 1
 $pg -Atc "SELECT 1 FROM pg_database WHERE datname = 'edtv2'" | grep -q 1 || $pg -c "CREATE DATABASE edtv2"
 $pg -d edtv2 -Atc "SELECT to_regclass('sourceconfiguration') IS NULL" | grep -q t && $pg -d edtv2 -f "$root/Evmeria.Lornelin.Service.CommonData/EDTV2_Schema.sql"
@@ -62,7 +62,7 @@ for drop in bulk incremental; do
   [ "$v" = canload ] && echo "<tppim1><candataload timestamp='' lastsuccessfullyloaded='$(date -d "-$([ $drop = bulk ] && echo 2 || echo 3) days" +%F)'>false</candataload></tppim1>" > "$w/P1TPPIM1Config.xml"
   echo "== $drop drop: $(cd "$in" && echo *); the start (whole log: $run/$drop.log)"
   (cd "$w" && mono "$root/Evmeria.Lornelin.Service.Control/bin/Debug/net48/Evmeria.Lornelin.Service.Control.exe" \
-    "$root/012_EvmeriaLornelinIM1TPPControl/bin/Debug/net48/Evmeria.Lornelin.IM1.TPP.Control.dll" Evmeria.Lornelin.IM1.TPP.Control.Controller IM1-TPP "$sid") > "$run/$drop.log" 2>&1
+    "$root/Evmeria.Lornelin.IM1.TPP.Control/bin/Debug/net48/Evmeria.Lornelin.IM1.TPP.Control.dll" Evmeria.Lornelin.IM1.TPP.Control.Controller IM1-TPP "$sid") > "$run/$drop.log" 2>&1
   grep -E -e '^\(|^Name: tpp_im1 |Row Counts|Database Sizes|^  at Evmeria\.Lornelin\.IM1\.TPP\.BulkDataLoader|(Error|FailureAudit) \[' -e '\] (Loading a|The (DataLoad|CanDataLoad|CanReport) flag|Found|Manifest is|Calling|Loaded|About to (run sql: (DELETE|INSERT)|create)|Successfully (moved|removed)|Moving|Deleted|StrategicReportSub|Setting lastLoaded|Dropped|(NOT )?OK To|The data is|There was a problem)' \
     "$run/$drop.log" | sed -e "s|^[0-9-]\+ [0-9:.]\+ ||; s|$w/||g"
   [ "$v" = sqlserver ] || echo "== loaded (tpp_im1)"

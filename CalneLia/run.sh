@@ -4,7 +4,7 @@
 # ClinSysID (none: no ini file at all), the EDT folder with the regulator's exe.config; the published
 # version text served on 127.0.0.1:8730, the IMKeyDelivery stand-in on 8731 (reports in reports.txt), the
 # SQL Server stand-in on 14330 (started unless one runs), PostgreSQL databases im1tpp, im1web and edtv2.
-# Usage: 001_CalneLia/run.sh <ClinSysID|none> <published version> [showui] [qateam] [retries=N]
+# Usage: CalneLia/run.sh <ClinSysID|none> <published version> [showui] [qateam] [retries=N]
 set -u
 R=$(cd "$(dirname "$0")/.." && pwd); id=$1; version=$2; shift 2
 W=$(mktemp -d /tmp/calnelia-run.XXXXXX) && cd "$W" || exit 1
@@ -33,5 +33,5 @@ mono "$R/stubs/IMKeyDelivery/bin/Debug/net48/IMKeyDelivery.exe" 8731 "$W/reports
 (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null || { mono "$R/stubs/SqlServer/bin/Debug/net48/SqlServer.exe" 14330 "Host=127.0.0.1;Port=5432;Username=postgres;Password=$PGPASSWORD" >/dev/null & pids+=($!); }
 [ -n "${DISPLAY:-}" ] || { Xvfb :77 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & pids+=($!); export DISPLAY=:77; }
 sleep 2
-cp -r "$R/001_CalneLia/bin/Debug/net48" app && mono app/CalneLia.exe "$@"
+cp -r "$R/CalneLia/bin/Debug/net48" app && mono app/CalneLia.exe "$@"
 echo "working folder $W: files written, app\\CalneLia.log (the log), reports.txt (what the stand-in received)"
