@@ -2627,21 +2627,21 @@ namespace CalneLia
                 if (File.Exists(filePath))
                 {
 
-                    string allBytes = File.ReadAllText(filePath);
+                    string configText = File.ReadAllText(filePath);
 
-                    if (allBytes.ToLower().Contains("name=\"logswitch\" value=\"1\""))
+                    if (configText.ToLower().Contains("name=\"logswitch\" value=\"1\""))
                     {
                         checkResult = "1";
                     }
-                    else if (allBytes.ToLower().Contains("name=\"logswitch\" value=\"2\""))
+                    else if (configText.ToLower().Contains("name=\"logswitch\" value=\"2\""))
                     {
                         checkResult = "2";
                     }
-                    else if (allBytes.ToLower().Contains("name=\"logswitch\" value=\"3\""))
+                    else if (configText.ToLower().Contains("name=\"logswitch\" value=\"3\""))
                     {
                         checkResult = "3";
                     }
-                    else if (allBytes.ToLower().Contains("name=\"logswitch\" value=\"4\""))
+                    else if (configText.ToLower().Contains("name=\"logswitch\" value=\"4\""))
                     {
                         checkResult = "4";
                     }
@@ -2675,30 +2675,30 @@ namespace CalneLia
                 if (File.Exists(filePath))
                 {
 
-                    string allBytes = File.ReadAllText(filePath);
+                    string configText = File.ReadAllText(filePath);
                     string priorResult = "unknown";
-                    if (allBytes.ToLower().Contains("name=\"logswitch\" value=\"1\""))
+                    if (configText.ToLower().Contains("name=\"logswitch\" value=\"1\""))
                     {
                         priorResult = "1";
                     }
-                    else if (allBytes.ToLower().Contains("name=\"logswitch\" value=\"2\""))
+                    else if (configText.ToLower().Contains("name=\"logswitch\" value=\"2\""))
                     {
                         priorResult = "2";
                     }
-                    else if (allBytes.ToLower().Contains("name=\"logswitch\" value=\"3\""))
+                    else if (configText.ToLower().Contains("name=\"logswitch\" value=\"3\""))
                     {
                         priorResult = "3";
                     }
-                    else if (allBytes.ToLower().Contains("name=\"logswitch\" value=\"4\""))
+                    else if (configText.ToLower().Contains("name=\"logswitch\" value=\"4\""))
                     {
                         priorResult = "4";
                     }
 
-                    allBytes = allBytes.Replace("name=\"LogSwitch\" value=\"1\"", "name=\"LogSwitch\" value=\"" + level + "\"");
-                    allBytes = allBytes.Replace("name=\"LogSwitch\" value=\"2\"", "name=\"LogSwitch\" value=\"" + level + "\"");
-                    allBytes = allBytes.Replace("name=\"LogSwitch\" value=\"3\"", "name=\"LogSwitch\" value=\"" + level + "\"");
-                    allBytes = allBytes.Replace("name=\"LogSwitch\" value=\"4\"", "name=\"LogSwitch\" value=\"" + level + "\"");
-                    File.WriteAllText(filePath, allBytes);
+                    configText = configText.Replace("name=\"LogSwitch\" value=\"1\"", "name=\"LogSwitch\" value=\"" + level + "\"");
+                    configText = configText.Replace("name=\"LogSwitch\" value=\"2\"", "name=\"LogSwitch\" value=\"" + level + "\"");
+                    configText = configText.Replace("name=\"LogSwitch\" value=\"3\"", "name=\"LogSwitch\" value=\"" + level + "\"");
+                    configText = configText.Replace("name=\"LogSwitch\" value=\"4\"", "name=\"LogSwitch\" value=\"" + level + "\"");
+                    File.WriteAllText(filePath, configText);
                     Logging("updateLoggingLevel" + level, "Success (" + priorResult + " to 2)", true, true);
 
                 }
