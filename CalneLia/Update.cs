@@ -2852,15 +2852,15 @@ namespace CalneLia
         {
             try
             {
-                DirectoryInfo txtList = new DirectoryInfo(outputDirTMP);
+                DirectoryInfo tmpDir = new DirectoryInfo(outputDirTMP);
 
 
-                FileInfo[] txtFiles = txtList.GetFiles("*.*");
-                foreach (FileInfo txtFile in txtFiles)
+                FileInfo[] tmpFiles = tmpDir.GetFiles("*.*");
+                foreach (FileInfo tmpFile in tmpFiles)
                 {
                     try
                     {
-                        File.Delete(txtFile.FullName);
+                        File.Delete(tmpFile.FullName);
                     }
                     catch (Exception)
                     {
