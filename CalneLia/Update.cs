@@ -1846,7 +1846,7 @@ namespace CalneLia
         /// </summary>
         void OLDrunPostGresSQL(string filePath, string pgSqlCmd, string pgSqlCmdFile, string dbname)
         {
-            string logMessage = "UNKNOWN";
+            string sqlFile = "UNKNOWN";
             try
             {
                 // Get user name
@@ -1867,7 +1867,7 @@ namespace CalneLia
 
                 if (!string.IsNullOrEmpty(filePath))
                 {
-                    logMessage = filePath;
+                    sqlFile = filePath;
 
                 }
                 else if (!string.IsNullOrEmpty(pgSqlCmd))
@@ -1880,7 +1880,7 @@ namespace CalneLia
                         writer.WriteLine(pgSqlCmd);
                     }
                     System.Threading.Thread.Sleep(500);
-                    logMessage = pgSqlCmdFile;
+                    sqlFile = pgSqlCmdFile;
 
                 }
 
@@ -1896,25 +1896,25 @@ namespace CalneLia
                     psqlExe = "C:\\Program Files\\PostgreSQL\\9.3\\bin\\psql.exe";
                 }           
                 
-                if (File.Exists(logMessage))
+                if (File.Exists(sqlFile))
                 {
                     ProcessStartInfo procStartInfo = new ProcessStartInfo("C:\\windows\\system32\\cmd.exe");
 
-                    procStartInfo.Arguments = "/c \"\"" + psqlExe + "\" -d " + dbname + " -U postgres -w -f \"" + logMessage + "\"\"";
+                    procStartInfo.Arguments = "/c \"\"" + psqlExe + "\" -d " + dbname + " -U postgres -w -f \"" + sqlFile + "\"\"";
                     procStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     Process myProc = System.Diagnostics.Process.Start(procStartInfo);
                     myProc.WaitForExit();
 
-                    Logging("pgSQLfile", "SUCCESS " + logMessage, true, true);
+                    Logging("pgSQLfile", "SUCCESS " + sqlFile, true, true);
                 }
                 else
                 {
-                    Logging("pgSQLfile", "NOT FOUND: " + logMessage, false, true);
+                    Logging("pgSQLfile", "NOT FOUND: " + sqlFile, false, true);
                 }
             }
             catch (Exception err)
             {
-                Logging("pgSQLfile", "ERROR " + logMessage + " " + err.Message, false, true);
+                Logging("pgSQLfile", "ERROR " + sqlFile + " " + err.Message, false, true);
             }
 
         }
