@@ -3230,11 +3230,11 @@ namespace CalneLia
 
                 if (File.Exists(installLoc + configFile))
                 {
-                    string line;
+                    string configText;
 
 
                     StreamReader file = new System.IO.StreamReader(installLoc + configFile);
-                    line = file.ReadToEnd();
+                    configText = file.ReadToEnd();
                     file.Close();
 
                     bool startUpChange = false;
@@ -3246,17 +3246,17 @@ namespace CalneLia
                     bool EndPointCentralConfigurationChange = false;
                     bool BindingIRepositoryServiceChange = false;
                     bool BasicHttpBindingIConfigurationManagerChange = false;
-                    if (line.ToLower().Contains("<startup>"))
+                    if (configText.ToLower().Contains("<startup>"))
                     {
-                        line = line.Replace("<startup>", "<startup useLegacyV2RuntimeActivationPolicy=\"true\">");
+                        configText = configText.Replace("<startup>", "<startup useLegacyV2RuntimeActivationPolicy=\"true\">");
                         startUpChange = true;
                     }
-                    else if (line.ToLower().Contains("<startup uselegacyv2runtimeactivationpolicy=\"true\">"))
+                    else if (configText.ToLower().Contains("<startup uselegacyv2runtimeactivationpolicy=\"true\">"))
                     {
                         Logging("updateRegulatorConfig", "<startup> replacement not required", true);
                     }
 
-                    if (line.ToLower().Contains("<add key=\"regulatorrecyclebin\" value="))
+                    if (configText.ToLower().Contains("<add key=\"regulatorrecyclebin\" value="))
                     {
                         Logging("updateRegulatorConfig", "key=regulatorrecyclebin replacement not required", true);
 
@@ -3269,54 +3269,54 @@ namespace CalneLia
                         // Inserts the RegulatorRecycleBin key after <appSettings> but leaves
                         // recyclBinChange false. It is therefore saved only when another edit also
                         // triggers the write.
-                        line = line.Replace("<appSettings>", "<appSettings>" + Environment.NewLine + "    <add key=\"RegulatorRecycleBin\" value=\"C:\\Program Files (x86)\\Selvoto\\EDT\\_TEMP\\\"/>");
+                        configText = configText.Replace("<appSettings>", "<appSettings>" + Environment.NewLine + "    <add key=\"RegulatorRecycleBin\" value=\"C:\\Program Files (x86)\\Selvoto\\EDT\\_TEMP\\\"/>");
                         recyclBinChange = false; // not required anymore, hence false
                     }
 
-                    if (line.ToLower().Contains("sendtimeout=\"00:00:10\""))
+                    if (configText.ToLower().Contains("sendtimeout=\"00:00:10\""))
                     {
                         // The format is hh:mm:ss, so this raises 10 seconds to 10 minutes.
-                        line = line.Replace("sendTimeout=\"00:00:10\"", "sendTimeout=\"00:10:00\"");
+                        configText = configText.Replace("sendTimeout=\"00:00:10\"", "sendTimeout=\"00:10:00\"");
                         sendtimeoutChange = true;
                     }
-                    else if (line.ToLower().Contains("sendtimeout=\"00:10:00\""))
+                    else if (configText.ToLower().Contains("sendtimeout=\"00:10:00\""))
                     {
                         Logging("updateRegulatorConfig", "sendTimeout=\"00:10:00\" replacement not required", true);
                     }
 
 
-                    if (line.ToLower().Contains("http://192.168.16.161/apollologging"))
+                    if (configText.ToLower().Contains("http://192.168.16.161/apollologging"))
                     {
-                        line = line.Replace("http://192.168.16.161/EvmeriaLogging", "http://10.159.2.243/EvmeriaLogging");
+                        configText = configText.Replace("http://192.168.16.161/EvmeriaLogging", "http://10.159.2.243/EvmeriaLogging");
 
                         loggingurlChange = true;
                     }
-                    else if (line.ToLower().Contains("http://10.159.2.243/apollologging"))
+                    else if (configText.ToLower().Contains("http://10.159.2.243/apollologging"))
                     {
                         Logging("updateRegulatorConfig", "http://10.159.2.243/EvmeriaLogging replacement not required", true);
 
 
                     }
 
-                    if (!line.ToLower().Contains("<add key=\"enablefilelogging\" value=\"false\"/>"))
+                    if (!configText.ToLower().Contains("<add key=\"enablefilelogging\" value=\"false\"/>"))
                     {
                         //Alter setting because two LogEvent keys for eventlog and file both exist in config. Search and change second instance.
                         int howMany;
                         var regex = new System.Text.RegularExpressions.Regex("EnableEventLogging", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                        var matches = regex.Matches(line);
+                        var matches = regex.Matches(configText);
                         howMany = matches.Count;
                         if (howMany >= 2)
                         {
                             var regexStr = new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape("EnableEventLogging"));
                             // Regex.Replace with a count of 1, starting at the second match,
                             // renames only the second EnableEventLogging in the file.
-                            line = regexStr.Replace(line, "EnableFileLogging", 1, matches[1].Index);
+                            configText = regexStr.Replace(configText, "EnableFileLogging", 1, matches[1].Index);
                         }
                         else
                         {
                             // Adds the key only after an exact EnableEventLogging value="false"
                             // line. The flag is set either way, so the file is rewritten.
-                            line = line.Replace("<add key=\"EnableEventLogging\" value=\"false\"/>", "<add key=\"EnableEventLogging\" value=\"false\"/>" + Environment.NewLine + "<add key=\"EnableFileLogging\" value=\"false\"/>");
+                            configText = configText.Replace("<add key=\"EnableEventLogging\" value=\"false\"/>", "<add key=\"EnableEventLogging\" value=\"false\"/>" + Environment.NewLine + "<add key=\"EnableFileLogging\" value=\"false\"/>");
                         }
 
                         enableFileLoggingChange = true;
@@ -3326,13 +3326,13 @@ namespace CalneLia
                         Logging("updateRegulatorConfig", "enableFileLogging replacement not required", true);
                     }
 
-                    if (line.Contains("user id=sa;password=<sa-password>") || line.Contains("user id=sa;password=<sa-password-legacy>"))
+                    if (configText.Contains("user id=sa;password=<sa-password>") || configText.Contains("user id=sa;password=<sa-password-legacy>"))
                     {
 
                         // Windows authentication replaces the sa credentials. The SQL steps that
                         // give NT AUTHORITY\SYSTEM access to EDTV2 run before this in Update_Load.
-                        line = line.Replace("user id=sa;password=<sa-password>", "Integrated Security=SSPI");
-                        line = line.Replace("user id=sa;password=<sa-password-legacy>", "Integrated Security=SSPI");
+                        configText = configText.Replace("user id=sa;password=<sa-password>", "Integrated Security=SSPI");
+                        configText = configText.Replace("user id=sa;password=<sa-password-legacy>", "Integrated Security=SSPI");
                         DBConnectionPWChange = true;
                     }
                     else
@@ -3340,18 +3340,18 @@ namespace CalneLia
                         Logging("updateRegulatorConfig", "Integrated Security replacement not required", true);
                     }
 
-                    if (line.ToLower().Contains("<endpoint address=\"http://192.168.1.161/centralconfiguration/config.svc\"") || line.ToLower().Contains("<endpoint address=\"http://192.168.16.161/centralconfiguration/config.svc\""))
+                    if (configText.ToLower().Contains("<endpoint address=\"http://192.168.1.161/centralconfiguration/config.svc\"") || configText.ToLower().Contains("<endpoint address=\"http://192.168.16.161/centralconfiguration/config.svc\""))
                     {
-                        line = line.Replace("<endpoint address=\"http://192.168.1.161/centralconfiguration/config.svc", "<endpoint address=\"http://10.159.2.243/CentralConfiguration/Config.svc");
-                        line = line.Replace("<endpoint address=\"http://192.168.16.161/centralconfiguration/config.svc", "<endpoint address=\"http://10.159.2.243/CentralConfiguration/Config.svc");
+                        configText = configText.Replace("<endpoint address=\"http://192.168.1.161/centralconfiguration/config.svc", "<endpoint address=\"http://10.159.2.243/CentralConfiguration/Config.svc");
+                        configText = configText.Replace("<endpoint address=\"http://192.168.16.161/centralconfiguration/config.svc", "<endpoint address=\"http://10.159.2.243/CentralConfiguration/Config.svc");
                         EndPointCentralConfigurationChange = true;
                     }
-                    else if (!line.ToLower().Contains("<endpoint address=\"http://10.159.2.243/centralconfiguration/config.svc\""))
+                    else if (!configText.ToLower().Contains("<endpoint address=\"http://10.159.2.243/centralconfiguration/config.svc\""))
                     {
                         // If no known endpoint is present, inserts a full client endpoint before
                         // </client>. It names the BasicHttpBinding_IConfigurationManager binding,
                         // which is added further down when missing.
-                        line = line.Replace("</client>", "<endpoint address=\"http://10.159.2.243/CentralConfiguration/Config.svc\" binding=\"basicHttpBinding\" bindingConfiguration=\"BasicHttpBinding_IConfigurationManager\" contract=\"ConfigServiceReference1.IConfigurationManager\" name=\"BasicHttpBinding_IConfigurationManager\"/>" + Environment.NewLine + "</client>");
+                        configText = configText.Replace("</client>", "<endpoint address=\"http://10.159.2.243/CentralConfiguration/Config.svc\" binding=\"basicHttpBinding\" bindingConfiguration=\"BasicHttpBinding_IConfigurationManager\" contract=\"ConfigServiceReference1.IConfigurationManager\" name=\"BasicHttpBinding_IConfigurationManager\"/>" + Environment.NewLine + "</client>");
                         EndPointCentralConfigurationChange = true;
                     }
                     else
@@ -3359,20 +3359,20 @@ namespace CalneLia
                         Logging("updateRegulatorConfig", "EndPointCentralConfiguration replacement not required", true);
                     }
 
-                    if (!line.ToLower().Contains("<binding name=\"basichttpbinding_irepositoryservice"))
+                    if (!configText.ToLower().Contains("<binding name=\"basichttpbinding_irepositoryservice"))
                     {
                         // Inserted before </basicHttpBinding>. If that tag is absent, Replace
                         // changes nothing, but the flag is still set.
-                        line = line.Replace("</basicHttpBinding>", "<binding name=\"BasicHttpBinding_IRepositoryService\"/>" + Environment.NewLine + "</basicHttpBinding>");
+                        configText = configText.Replace("</basicHttpBinding>", "<binding name=\"BasicHttpBinding_IRepositoryService\"/>" + Environment.NewLine + "</basicHttpBinding>");
                         BindingIRepositoryServiceChange = true;
                     }
                     else
                     {
                         Logging("updateRegulatorConfig", "Binding_IRepositoryService replacement not required", true);
                     }
-                    if (!line.ToLower().Contains("<binding name=\"basichttpbinding_iconfigurationmanager"))
+                    if (!configText.ToLower().Contains("<binding name=\"basichttpbinding_iconfigurationmanager"))
                     {
-                        line = line.Replace("</basicHttpBinding>", "<binding name=\"BasicHttpBinding_IConfigurationManager\"/>" + Environment.NewLine + "</basicHttpBinding>");
+                        configText = configText.Replace("</basicHttpBinding>", "<binding name=\"BasicHttpBinding_IConfigurationManager\"/>" + Environment.NewLine + "</basicHttpBinding>");
                         BasicHttpBindingIConfigurationManagerChange = true;
                     }
                     else
@@ -3384,7 +3384,7 @@ namespace CalneLia
                     {
                         using (StreamWriter writer = new StreamWriter(installLoc + configFile))
                         {
-                            writer.Write(line);
+                            writer.Write(configText);
                         }
                         if (recyclBinChange) Logging("updateRegulatorConfig", "Key=RegulatorRecycleBin added", true);
                         if (startUpChange) Logging("updateRegulatorConfig", "<startup> replaced", true);
@@ -3870,13 +3870,13 @@ namespace CalneLia
 
                 if (File.Exists(outputDir + outputFile))
                 {
-                    string line;
+                    string iniText;
 
                     System.IO.StreamReader file = new System.IO.StreamReader(outputDir + outputFile);
-                    line = file.ReadToEnd();
+                    iniText = file.ReadToEnd();
                     file.Close();
 
-                    if (line.ToLower().Contains(NatCode.ToLower()))
+                    if (iniText.ToLower().Contains(NatCode.ToLower()))
                     {
                         Logging("createSQSHostsIni", "SUCCESS - Contains NatCode", true, true);
 
