@@ -2029,7 +2029,6 @@ namespace CalneLia
             try
             {
                 ServiceController service = new ServiceController(serviceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(serviceTimeout);
                 if (service.Status.ToString().ToLower() == "startpending")
                 {
                     if (numberOfRetries == 0)
@@ -2239,7 +2238,6 @@ namespace CalneLia
             try
             {
                 ServiceController service = new ServiceController(serviceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(serviceTimeout);
                 responseState = "service " + service.Status;
 
             }
@@ -2278,7 +2276,6 @@ namespace CalneLia
             try
             {
                 ServiceController service = new ServiceController(serviceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(serviceTimeout);
                 Logging("ReturnServiceState", serviceName + " " + service.Status.ToString().ToLower(), true, true);
                 //maybe stopped or running, so regardless..
                 return service.Status.ToString().ToLower();
@@ -3444,7 +3441,7 @@ namespace CalneLia
                             ProcessStartInfo procStartInfo = new ProcessStartInfo(fileInsLoc + EXEName);
 
 
-                            Process myProc = Process.Start(procStartInfo);
+                            Process.Start(procStartInfo);
 
                             Logging("updateWSD", "Updated", true, true);
                         }
@@ -3456,7 +3453,7 @@ namespace CalneLia
 
 
 
-                        Process myProc = Process.Start(procStartInfo);
+                        Process.Start(procStartInfo);
 
                         Logging("updateWSD", "Added", true, true);
                     }
