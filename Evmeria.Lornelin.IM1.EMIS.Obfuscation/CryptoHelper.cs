@@ -59,11 +59,11 @@ namespace Evmeria.Lornelin.IM1.EMIS.Obfuscation
         /// <summary>
         /// Decrypts the PGP data.
         /// </summary>
-        /// <param name="inputData"> Input data. </param>
+        /// <param name="inputFile"> Input file. </param>
         /// <param name="outputfile"> Output file. </param>
-        public void DecryptPgpData(string inputData, string outputfile, IConfiguration conf)
+        public void DecryptPgpData(string inputFile, string outputfile, IConfiguration conf)
         {
-            using (Stream inputStream = IoHelper.GetStream(inputData))
+            using (Stream inputStream = IoHelper.GetStream(inputFile))
                 using (Stream privateKeyStream = File.OpenRead(privateKeyOnlyPath))
                 {
                     DecryptPgpData(inputStream, outputfile, privateKeyStream, conf.PassPhrase);
