@@ -349,9 +349,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
         {
 
             System.IO.MemoryStream stream = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(serialisedConfigObject));
-            IConfiguration returnObj = (IConfiguration)new System.Runtime.Serialization.DataContractSerializer(typeof(Configuration), null, int.MaxValue, false, true, null).ReadObject(stream);
-
-            return returnObj;
+            return (IConfiguration)new System.Runtime.Serialization.DataContractSerializer(typeof(Configuration), null, int.MaxValue, false, true, null).ReadObject(stream);
         }
 
         /// <summary>
