@@ -155,7 +155,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
         {
             try
             {
-                CryptoHelper recrypt = new CryptoHelper(conf);
+                CryptoHelper cryptoHelper = new CryptoHelper(conf);
                 for (int i = from; i < to; i++)
                 {
                     LogWriter.LogInfomationMsg("Entering Inline DecryptPayload", string.Format("{0} - DecryptionRange: {1}-{2}", this.controlSource, from.ToString(), to.ToString()));
@@ -166,7 +166,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                     try
                     {
                         LogWriter.Log(string.Format("About to decrypt the file: {0} to {1}", src, dest), string.Format("{0} - DecryptionRange: {1}-{2}",this.controlSource, from.ToString(), to.ToString()), EventLogEntryType.Information);
-                        recrypt.DecryptPgpData(src, dest, conf);
+                        cryptoHelper.DecryptPgpData(src, dest, conf);
 
 
                         bool b_FileProcessed = false;

@@ -447,7 +447,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
             {
                 if (lastBatch == -1L)
                 {
-                    lastBatch = lstBatch;
+                    lastBatch = LastBatchFromFile;
                 }
                 return lastBatch;
             }
@@ -468,7 +468,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                 DateTime unset = default(DateTime);
                 if (lastLoaded.ToString() == unset.ToString())
                 {
-                    lastLoaded = LstLoaded;
+                    lastLoaded = LastLoadedFromFile;
                 }
                 return lastLoaded;
             }
@@ -482,7 +482,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
         /// Reads the last processed batch for this agreement from the
         /// batch configuration file, 0 when it cannot be read.
         /// </summary>
-        protected long lstBatch
+        protected long LastBatchFromFile
         {
             get
             {
@@ -503,7 +503,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
         /// Reads the last load date for this agreement from the
         /// batch configuration file, the default date when it cannot be read.
         /// </summary>
-        private DateTime LstLoaded
+        private DateTime LastLoadedFromFile
         {
             get
             {

@@ -294,11 +294,11 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
             try
             {
                 //Before the Controller can do anything we have to check to see that the configuration matches the remote server
-                string certLocalSerializedObject = Serialise(conf);
+                string localSerializedConfiguration = Serialise(conf);
                 ConfigurationMetaData requestDataContract = new ConfigurationMetaData();
                 requestDataContract.PracticeCode = conf.PracticeCode;
                 requestDataContract.ControlSourceName = Name;
-                requestDataContract.LocalConfigurationObject = certLocalSerializedObject;
+                requestDataContract.LocalConfigurationObject = localSerializedConfiguration;
                 ConfigurationManagerClient cMClientProxy = new ConfigurationManagerClient();
                 string serializedServerConfiguration = cMClientProxy.IsConfigurationValid(requestDataContract);
                 Evmeria.Lornelin.IM1.EMIS.Common.IConfiguration serverObjectReturned = (Evmeria.Lornelin.IM1.EMIS.Common.IConfiguration)Deserialise(serializedServerConfiguration);
@@ -657,11 +657,11 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
                     {
                         LogWriter.LogInfomationMsg(string.Format("About to decrypt for the {0} time", decryptionAttempt),
                                                    Name);
-                        var bdl = new LocalThreadController(Name);
-                        bdl.Start(conf, decryptionAttempt);
+                        var decryption = new LocalThreadController(Name);
+                        decryption.Start(conf, decryptionAttempt);
                         do
                         {
-                        } while (!bdl.IsComplete);
+                        } while (!decryption.IsComplete);
                         decryptionAttempt++;
                     }
                     else
@@ -679,12 +679,12 @@ namespace Evmeria.Lornelin.IM1.EMIS.Control
 
         private bool DecryptionVerification(Configuration conf)
         {
-            bool nothingDecrypted = false;
+            bool encryptedFilesRemain = false;
             if (Directory.GetFiles(conf.LocalDestinationDirectory, "*.gpg", SearchOption.AllDirectories).Length > 0)
             {
-                nothingDecrypted = true;
+                encryptedFilesRemain = true;
             }
-            return nothingDecrypted;
+            return encryptedFilesRemain;
         }
 
         /// <summary>
