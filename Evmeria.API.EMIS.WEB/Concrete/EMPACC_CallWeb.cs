@@ -100,8 +100,7 @@ namespace Evmeria.API.EMIS.WEB.Concrete
 
 		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetMedicationIssues(string p, int patNumber, int p_2, out object objIssues, out object objError, out object objOutcomeStatus)
 		{
-			var x = base.GetMedicationIssues(p, patNumber, p_2, out objIssues, out objError, out objOutcomeStatus);
-			return x;
+			return base.GetMedicationIssues(p, patNumber, p_2, out objIssues, out objError, out objOutcomeStatus);
 		}
 
 		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetChangedPatientsMR(string p, string p_2, out object objPatients, out object objError, out object objOutcomeStatus)
