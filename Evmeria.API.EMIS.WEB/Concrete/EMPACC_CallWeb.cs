@@ -81,51 +81,51 @@ namespace Evmeria.API.EMIS.WEB.Concrete
 			return base.GetPatientSequence(sessionId, lastPatient, numberOfPatientsToReturn, out objPatients, out objError, out objOutcomeStatus);
 		}
 
-		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetChangedPatients(object p, object p_2, out object objPatients, out object objError, out object objOutcomeStatus)
+		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetChangedPatients(object sessionId, object since, out object objPatients, out object objError, out object objOutcomeStatus)
 		{
-			// p and p_2 are turned into strings with ToString(), so a null argument throws
+			// sessionId and since are turned into strings with ToString(), so a null argument throws
 			// NullReferenceException before the COM call is made.
-			return base.GetChangedPatients(p.ToString(), p_2.ToString(),out objPatients, out objError, out objOutcomeStatus);
+			return base.GetChangedPatients(sessionId.ToString(), since.ToString(),out objPatients, out objError, out objOutcomeStatus);
 		}
 
-		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetCodedRecord(string p, int patNumber, out object objCodedRec, out object objError, out object objOutcomeStatus)
+		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetCodedRecord(string sessionId, int patNumber, out object objCodedRec, out object objError, out object objOutcomeStatus)
 		{
-			return base.GetCodedRecord(p, patNumber, out objCodedRec, out objError, out objOutcomeStatus);
+			return base.GetCodedRecord(sessionId, patNumber, out objCodedRec, out objError, out objOutcomeStatus);
 		}
 
-		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetEvents(string p, int patNumber, int p_2, out object objEvents, out object objError, out object objOutcomeStatus)
+		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetEvents(string sessionId, int patNumber, int p_2, out object objEvents, out object objError, out object objOutcomeStatus)
 		{
-			return base.GetEvents(p, patNumber, p_2, out objEvents, out objError, out objOutcomeStatus);
+			return base.GetEvents(sessionId, patNumber, p_2, out objEvents, out objError, out objOutcomeStatus);
 		}
 
-		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetMedicationIssues(string p, int patNumber, int p_2, out object objIssues, out object objError, out object objOutcomeStatus)
+		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetMedicationIssues(string sessionId, int patNumber, int p_2, out object objIssues, out object objError, out object objOutcomeStatus)
 		{
-			return base.GetMedicationIssues(p, patNumber, p_2, out objIssues, out objError, out objOutcomeStatus);
+			return base.GetMedicationIssues(sessionId, patNumber, p_2, out objIssues, out objError, out objOutcomeStatus);
 		}
 
-		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetChangedPatientsMR(string p, string p_2, out object objPatients, out object objError, out object objOutcomeStatus)
+		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetChangedPatientsMR(string sessionId, string since, out object objPatients, out object objError, out object objOutcomeStatus)
 		{
-			return base.GetChangedPatientsMR(p, p_2, out  objPatients, out  objError, out  objOutcomeStatus);
+			return base.GetChangedPatientsMR(sessionId, since, out  objPatients, out  objError, out  objOutcomeStatus);
 		}
 
-		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetOrganisation(string p, out object objOrganisation, out object objError, out object objOutcomeStatus)
+		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetOrganisation(string sessionId, out object objOrganisation, out object objError, out object objOutcomeStatus)
 		{
-			return base.GetOrganisation(p, out objOrganisation, out objError, out objOutcomeStatus);
+			return base.GetOrganisation(sessionId, out objOrganisation, out objError, out objOutcomeStatus);
 		}
 
-		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetMedicalRecord(string p, int patNumber, out object objMedicalRecord, out object objError, out object objOutcomeStatus)
+		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetMedicalRecord(string sessionId, int patNumber, out object objMedicalRecord, out object objError, out object objOutcomeStatus)
 		{
-			return base.GetMedicalRecord(p, patNumber, out objMedicalRecord, out objError, out objOutcomeStatus);
+			return base.GetMedicalRecord(sessionId, patNumber, out objMedicalRecord, out objError, out objOutcomeStatus);
 		}
 
-		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetPatientAppointments(string p, string p_2, string p_3, string p_4, out object objAppointments, out object objError, out object objOutcomeStatus)
+		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetPatientAppointments(string sessionId, string patNumber, string from, string to, out object objAppointments, out object objError, out object objOutcomeStatus)
 		{
-			return base.GetPatientAppointments(p, p_2, p_3, p_4, out objAppointments, out objError, out objOutcomeStatus);
+			return base.GetPatientAppointments(sessionId, patNumber, from, to, out objAppointments, out objError, out objOutcomeStatus);
 		}
 
-		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetPatientDemographics(string p, int patNumber, out object objDemos, out object objError, out object objOutcomeStatus)
+		object Evmeria.API.AllSystem.Common.IEMPACC_Call.GetPatientDemographics(string sessionId, int patNumber, out object objDemos, out object objError, out object objOutcomeStatus)
 		{
-			return base.GetPatientDemographics(p, patNumber, out objDemos, out objError, out objOutcomeStatus);
+			return base.GetPatientDemographics(sessionId, patNumber, out objDemos, out objError, out objOutcomeStatus);
 		}
 
 		void Evmeria.API.AllSystem.Common.IEMPACC_Call.Dispose()
