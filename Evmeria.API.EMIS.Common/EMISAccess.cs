@@ -298,24 +298,24 @@ namespace Evmeria.API.EMIS.Common
         /// </summary>
         public object[] GetPatientSequence(int startId, int numberOfPatients)
         {
-            object organisationDetails = null, retMsg = null;
+            object patientSequence = null, retMsg = null;
 
-            // Despite its name, this holds the patient batch returned for startId and
+            // Holds the patient batch returned for startId and
             // numberOfPatients.
-            XmlDocument xmlOrganisation = null;
+            XmlDocument xmlPatientSequence = null;
             object error = new object();
 
             if (Login())
             {
 
-                m_emPACC.GetPatientSequence(m_emPACC.SessionID, startId, numberOfPatients, out organisationDetails, out retMsg, out error);
+                m_emPACC.GetPatientSequence(m_emPACC.SessionID, startId, numberOfPatients, out patientSequence, out retMsg, out error);
 
                 if (Convert.ToInt32(error) == 1)
                 {
-                    if (organisationDetails != null)
+                    if (patientSequence != null)
                     {
-                        xmlOrganisation = new XmlDocument();
-                        xmlOrganisation.LoadXml(organisationDetails.ToString());
+                        xmlPatientSequence = new XmlDocument();
+                        xmlPatientSequence.LoadXml(patientSequence.ToString());
                     }
                 }
                 else
@@ -343,7 +343,7 @@ namespace Evmeria.API.EMIS.Common
                 Logger.LogError(this.ToString(), "Could not login to EMIS WEB", false);
             }
 
-            return new object[] { error, xmlOrganisation };
+            return new object[] { error, xmlPatientSequence };
         }
 
         #endregion
