@@ -109,22 +109,22 @@ namespace Evmeria.API.EMIS.Common
 
         public XmlDocument GetMedicationIssues(int patNumber)
         {
-            XmlDocument xmlPatientBattery = null;
-            object patientBattery = null, retMsg = null, error = null;
+            XmlDocument xmlMedicationIssues = null;
+            object medicationIssues = null, retMsg = null, error = null;
             if (Login())
             {
-                m_emPACC.GetMedicationIssues(m_emPACC.SessionID, patNumber, 365, out patientBattery, out retMsg, out error);
+                m_emPACC.GetMedicationIssues(m_emPACC.SessionID, patNumber, 365, out medicationIssues, out retMsg, out error);
                 if (Convert.ToInt32(error) == 1)
                 {
-                    if (patientBattery != null)
+                    if (medicationIssues != null)
                     {
-                        xmlPatientBattery = new XmlDocument();
-                        xmlPatientBattery.LoadXml(patientBattery.ToString());
+                        xmlMedicationIssues = new XmlDocument();
+                        xmlMedicationIssues.LoadXml(medicationIssues.ToString());
                     }
                 }
             }
 
-            return xmlPatientBattery;
+            return xmlMedicationIssues;
         }
 
         public XmlDocument GetChangedPatientMedical(DateTime since)
