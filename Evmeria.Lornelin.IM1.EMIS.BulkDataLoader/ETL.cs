@@ -575,7 +575,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                             LogWriter.Log(string.Format("RunFun - About to ExcecuteNonQuery on file: {0}", filename), this.Practice, Service.Logging.EventLogEntryType.FailureAudit);
                             cmd.ExecuteNonQuery();
                             // Setting numtry to MAXTRIES ends the loop after a success.
-                            numtry = 3;
+                            numtry = MAXTRIES;
                         }
                         catch (NpgsqlException nex)
                         {
