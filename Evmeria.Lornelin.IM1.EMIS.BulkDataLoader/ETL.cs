@@ -146,7 +146,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                     {
                         // This matches "_table_" anywhere in the name. A name holding several
                         // table names loads the same file once per match.
-                        if (fnameOnly.ToString().Contains("_" + table + "_")) //find the filename that contains the table in no particular order
+                        if (fnameOnly.Contains("_" + table + "_")) //find the filename that contains the table in no particular order
                         {
                             using (NpgsqlDataReader dr = cmdProcessFile.ExecuteReader())
                             {
@@ -721,8 +721,8 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                 }
             }
             sqlString = string.Format(SQLScripts.CreateCountingFunctionOuter, schema, innerBuilder.ToString());
-            LogWriter.Log(sqlString.ToString(), this.Practice, Service.Logging.EventLogEntryType.FailureAudit);
-            cmdCreateCountingFunction = new NpgsqlCommand(sqlString.ToString(), conn);
+            LogWriter.Log(sqlString, this.Practice, Service.Logging.EventLogEntryType.FailureAudit);
+            cmdCreateCountingFunction = new NpgsqlCommand(sqlString, conn);
             using (cmdCreateCountingFunction)
             {
                 LogWriter.Log("CreateCountingFunction - About to create the fun_AllTableRowCount function.", this.Practice, Service.Logging.EventLogEntryType.FailureAudit);
