@@ -35,7 +35,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
 
             try
             {
-                var directories = new List<string>();
+                var files = new List<string>();
                 var tmp = new StringBuilder(); // For LogWriter.LogInfomationMsg below.
                 // The range is half-open: from=2, to=5 covers dirs[2], dirs[3] and dirs[4]. An
                 // index outside dirs throws to the outer catch before any file loads.
@@ -46,7 +46,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                     // folders follow the order of dirs.
                     foreach (var d in Directory.GetFiles(dirs[i]).OrderBy(f => f))
                     {
-                        directories.Add(d);
+                        files.Add(d);
                     }
                 }
 
@@ -54,11 +54,10 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
 
                 localPassPhrase = conf.PassPhrase;
             
-                foreach (var dir in directories)
+                foreach (var path in files)
                 {
                     LogWriter.LogInfomationMsg("Entering BulkLoader", controlSource);
 
-                    var path = dir;
                     // A failure in one file is caught here so the remaining files still load.
                     try
                     {
