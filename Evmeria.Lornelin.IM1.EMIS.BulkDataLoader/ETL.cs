@@ -633,16 +633,16 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                 // "abc" and file "n_abc_12345678123456" this gives "12345678 123456". Fewer than
                 // 14 characters after "table_" makes Substring throw.
                 string dateload = file.Substring(file.LastIndexOf(table + "_") + pos + 1, 8) + " " + file.Substring(file.LastIndexOf(table + "_") + pos + 9, 6);
-                string trunccmd = "";
+                string sql = "";
                 if (bulkfile == "Yes")//bulk file, do a insert
                 {
-                    trunccmd = string.Format(SQLScripts.Insertbulkrecord, dateload, table, schema);
+                    sql = string.Format(SQLScripts.Insertbulkrecord, dateload, table, schema);
                 }
                 else //Incremental update existing record
                 {
-                    trunccmd = string.Format(SQLScripts.Updateincrementalrecord, dateload, table, schema);
+                    sql = string.Format(SQLScripts.Updateincrementalrecord, dateload, table, schema);
                 }
-                NpgsqlCommand cmd = new NpgsqlCommand(trunccmd, conn);
+                NpgsqlCommand cmd = new NpgsqlCommand(sql, conn);
                 using (cmd)
                     try
                     {
