@@ -289,7 +289,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
             Regex rxCR = new Regex(@"(\r\n|\n)?$");
             string line;
             int lineCount = 0;
-            List<string> sb = new List<string>(10);
+            List<string> fragments = new List<string>(10);
             List<string> sErrorLines = new List<string>(5);
             int rowCount = 0;
             // This stays -1 when the header does not match the pattern. Every matching data row
@@ -347,7 +347,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                             // split over several lines. Fragments are joined with no separator, so
                             // the line break inside the field is not kept.
                             int startLine = lineCount;
-                            sb.Add(rxCR.Replace(line, ""));
+                            fragments.Add(rxCR.Replace(line, ""));
                             while ((line = sr.ReadLine()) != null)
                             {
                                 ++lineCount;
@@ -358,7 +358,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                                 if (m.Success && colCount == m.Groups[4].Captures.Count + 1)
                                 {
                                     rowCount += lineCount - startLine;
-                                    sb.Clear();
+                                    fragments.Clear();
 
                                     if (lineCount - startLine > 1)
                                     {
@@ -381,7 +381,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                                     // The next line is too wide by itself, so the fragments and
                                     // that line are all dropped.
                                     rowCount += (lineCount - startLine) + 1;
-                                    sb.Clear();
+                                    fragments.Clear();
 
                                     if (sErrorLines.Count < 5)
                                     {
@@ -395,7 +395,7 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                                 {
                                     // Otherwise try the fragments plus this line as one row. If
                                     // that still does not fit, keep collecting.
-                                    m = rxGoodCSV.Match(String.Join("", sb) + line);
+                                    m = rxGoodCSV.Match(String.Join("", fragments) + line);
 
                                     if (m.Success && colCount == m.Groups[4].Captures.Count + 1)
                                     {
@@ -405,12 +405,12 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                                             lineCount - startLine + 1,
                                             fileName,
                                             startLine), pratice, Service.Logging.EventLogEntryType.Warning);
-                                        sb.Clear();
+                                        fragments.Clear();
                                         break;
                                     }
                                     else
                                     {
-                                        sb.Add(rxCR.Replace(line, ""));
+                                        fragments.Add(rxCR.Replace(line, ""));
                                     }
                                 }
                             }
@@ -419,9 +419,9 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
 
                     // Fragments left at end of file never formed a row, so they are reported as
                     // errors.
-                    if (sb.Count > 0)
+                    if (fragments.Count > 0)
                     {
-                        if (sb.Count == 1)
+                        if (fragments.Count == 1)
                         {
                             if (sErrorLines.Count < 5)
                             {
@@ -430,10 +430,10 @@ namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
                         }
                         else if (sErrorLines.Count < 5)
                         {
-                            sErrorLines.Add((lineCount - sb.Count + 1).ToString() + "-" + lineCount.ToString());
+                            sErrorLines.Add((lineCount - fragments.Count + 1).ToString() + "-" + lineCount.ToString());
                         }
 
-                        sb.Clear();
+                        fragments.Clear();
                         errors = true;
                     }
                 }
