@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Evmeria.Lornelin.IM1.EMIS.Common;
 
 namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader

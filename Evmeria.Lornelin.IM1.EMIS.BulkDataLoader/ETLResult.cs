@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 namespace Evmeria.Lornelin.IM1.EMIS.BulkDataLoader
 {
     /// <summary>
