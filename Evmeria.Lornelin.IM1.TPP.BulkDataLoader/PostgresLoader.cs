@@ -59,14 +59,14 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
         protected override void LoadManifest(string dirToProcess)
         {
             LogWriter.Log("Entering LoadManifest", logSrc, EventLogEntryType.Information);
-            string h = Path.Combine(dirToProcess, "SRManifest.csv");
-            FileInfo hm = new FileInfo(h);
+            string manifestPath = Path.Combine(dirToProcess, "SRManifest.csv");
+            FileInfo manifestFile = new FileInfo(manifestPath);
 
-            string filename = Path.GetFileName(h);
+            string filename = Path.GetFileName(manifestPath);
             string tableName = Path.GetFileNameWithoutExtension(filename);
             string truncate = string.Format(PostgresScripts.GlobalTruncateTable, GetTableName(tableName));
             ExecuteSQL(truncate);
-            using (FileStream csvData = new FileStream(hm.FullName, FileMode.Open, FileAccess.Read))
+            using (FileStream csvData = new FileStream(manifestFile.FullName, FileMode.Open, FileAccess.Read))
             {
                 string Copy = string.Format(PostgresScripts.GlobalCopy, GetTableName(tableName));
                 Loadcsv(Copy, csvData);
@@ -88,14 +88,14 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                 pgData.LoadData(report, tableName);
 
                 // load from staging to live
-                string hm = GetHeaderRow(tableName);
-                string insert = string.Format(PostgresScripts.SanatiseLoadInsert, new object[] { schema, GetTableName(tableName), hm, hm.Replace("\"", "").ToLower(), GetTableName(tableName) });
+                string columns = GetHeaderRow(tableName);
+                string insert = string.Format(PostgresScripts.SanatiseLoadInsert, new object[] { schema, GetTableName(tableName), columns, columns.Replace("\"", "").ToLower(), GetTableName(tableName) });
                 ExecuteSQL(insert);
             }
             else
             {
                 LogWriter.Log("Creating FileInfo object.", logSrc, EventLogEntryType.Information);
-                FileInfo h = new FileInfo(report);
+                FileInfo reportFile = new FileInfo(report);
 
                 LogWriter.Log("About to build the SQL", logSrc, EventLogEntryType.Information);
                 string truncate = string.Format(PostgresScripts.GlobalTruncateTable, GetTableName(tableName));
@@ -103,7 +103,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                 LogWriter.Log(string.Format("About to execute SQL: {0}", truncate), logSrc, EventLogEntryType.Warning);
                 ExecuteSQL(truncate);
 
-                using (FileStream csvData = new FileStream(h.FullName, FileMode.Open, FileAccess.Read))
+                using (FileStream csvData = new FileStream(reportFile.FullName, FileMode.Open, FileAccess.Read))
                 {
                     string copy = string.Format(PostgresScripts.GlobalCopy, GetTableName(tableName));
                     LogWriter.Log(string.Format("About to Loadcsv with the following QueryString: {0}", copy), logSrc, EventLogEntryType.Warning);
@@ -127,14 +127,14 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                 pgData.LoadData(report, tableName);
 
                 // load from staging to live
-                string hm = GetHeaderRow(tableName);
-                string insert = string.Format(PostgresScripts.SanatiseLoadInsert, new object[] { schema, GetTableName(tableName), hm, hm.Replace("\"", "").ToLower(), GetTableName(tableName) });
+                string columns = GetHeaderRow(tableName);
+                string insert = string.Format(PostgresScripts.SanatiseLoadInsert, new object[] { schema, GetTableName(tableName), columns, columns.Replace("\"", "").ToLower(), GetTableName(tableName) });
                 ExecuteSQL(insert);
             }
             else
             {
-                FileInfo h = new FileInfo(report);
-                using (FileStream csvData = new FileStream(h.FullName, FileMode.Open, FileAccess.Read))
+                FileInfo reportFile = new FileInfo(report);
+                using (FileStream csvData = new FileStream(reportFile.FullName, FileMode.Open, FileAccess.Read))
                 {
                     string Copy = string.Format(PostgresScripts.GlobalCopy, GetTableName(tableName));
                     Loadcsv(Copy, csvData);
