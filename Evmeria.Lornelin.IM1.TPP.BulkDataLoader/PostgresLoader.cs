@@ -117,8 +117,8 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
         protected override void InsertIncremental(string dirToProcess, string report, string tableName, string searchFile, string FileDate)
         {
             LogWriter.Log("Entering InsertIncremental", logSrc, EventLogEntryType.Information);
-            string truncate = string.Format(PostgresScripts.GlobalTruncateTable, GetTableName(tableName));
-            ExecuteSQL(truncate);
+            string sql = string.Format(PostgresScripts.GlobalTruncateTable, GetTableName(tableName));
+            ExecuteSQL(sql);
 
             if (!CheckCSV(report, tableName, cnf.PracticeCode))
             {
@@ -142,19 +142,19 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                 }
             }
             // remove deleted records from the live search table
-            truncate = string.Format(PostgresScripts.InsertRemoveDeletionsFromSRTable, schema, GetTableName(tableName), GetTableName(searchFile));
-            ExecuteSQL(truncate);
+            sql = string.Format(PostgresScripts.InsertRemoveDeletionsFromSRTable, schema, GetTableName(tableName), GetTableName(searchFile));
+            ExecuteSQL(sql);
 
             // Remove deleted records from staging search replacement table
-            truncate = string.Format(PostgresScripts.InsertRemoveDeletedEntriesFromStagingTable, schema, GetTableName(tableName));
-            ExecuteSQL(truncate);
+            sql = string.Format(PostgresScripts.InsertRemoveDeletedEntriesFromStagingTable, schema, GetTableName(tableName));
+            ExecuteSQL(sql);
 
-            truncate = string.Format(PostgresScripts.GlobalTableRowCount, schema, GetTableName(searchFile));
-            var RowCount = GetRecordCount(truncate);
-            truncate = string.Format(PostgresScripts.InsertGetColumnNames, schema, GetTableName(searchFile));
-            var hmColumns = GetHeaderRow(truncate, RowCount);
-            truncate = string.Format(PostgresScripts.InsertInsert, new object[] { schema, GetTableName(tableName), GetTableName(searchFile), hmColumns });
-            ExecuteSQL(truncate);
+            sql = string.Format(PostgresScripts.GlobalTableRowCount, schema, GetTableName(searchFile));
+            var columnCount = GetRecordCount(sql);
+            sql = string.Format(PostgresScripts.InsertGetColumnNames, schema, GetTableName(searchFile));
+            var liveColumns = GetHeaderRow(sql, columnCount);
+            sql = string.Format(PostgresScripts.InsertInsert, new object[] { schema, GetTableName(tableName), GetTableName(searchFile), liveColumns });
+            ExecuteSQL(sql);
 
             LogWriter.Log("Leaving InsertIncremental", logSrc, EventLogEntryType.Information);
             Setloadedtables("", searchFile, searchFile, FileDate);
@@ -202,9 +202,9 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                 }
 
                 // get table column count
-                string truncate = string.Format(PostgresScripts.GlobalTableRowCount, schema, GetTableName(tablename));
-                var RowCount = GetRecordCount(truncate);
-                ok = numColumns == RowCount;
+                string sql = string.Format(PostgresScripts.GlobalTableRowCount, schema, GetTableName(tablename));
+                var columnCount = GetRecordCount(sql);
+                ok = numColumns == columnCount;
                 if (!ok)
                     LogWriter.Log("Csv file does not contain the required number of columns: " + report, logSrc, EventLogEntryType.FailureAudit);
             }
@@ -256,7 +256,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
             LogWriter.Log("Leaving GetHeaderRow", logSrc, EventLogEntryType.Information);
             return commaList.ToString().TrimEnd(',');
         }
-        private string GetHeaderRow(string sql, int RowCount)
+        private string GetHeaderRow(string sql, int columnCount)
         {
 
             LogWriter.Log("Entering GetHeaderRow Overload", logSrc, EventLogEntryType.Information);
@@ -275,7 +275,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                     {
                         Columns += reader.GetString(0);
                         count++;
-                        if (count < RowCount)
+                        if (count < columnCount)
                             Columns += "\",\"";
                         else
                             Columns += "\"";
