@@ -373,8 +373,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
             using (NpgsqlConnection conn = new NpgsqlConnection(String.Format(config.BulkLoadConnectionStringPostgres, config.BulkLoadDatabasePasswordPostgres)))
             {
                 string cmdtext = String.Format(PostgresScripts.SetFlag, schema, (!errStatus.IsInError).ToString());
-                NpgsqlCommand cmd1 = new NpgsqlCommand(cmdtext, conn);
-                using (NpgsqlCommand cmd = cmd1)
+                using (NpgsqlCommand cmd = new NpgsqlCommand(cmdtext, conn))
                 {
 
                     try
@@ -609,8 +608,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                     cmdtext = string.Format(PostgresScripts.Updateincrementalrecord, FileDate, table, schema);
                 }
 
-                NpgsqlCommand cmd = new NpgsqlCommand(cmdtext, conn);
-                using (NpgsqlCommand cmd1 = cmd)
+                using (NpgsqlCommand cmd = new NpgsqlCommand(cmdtext, conn))
                 {
                     try
                     {
