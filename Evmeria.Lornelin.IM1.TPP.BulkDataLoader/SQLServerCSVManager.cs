@@ -29,7 +29,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
 
             // The database name Stage_{PracticeCode} is rebuilt in CreateDynStage and
             // BulkLoadStageUsingSQLBulkCopy, so all three must build it the same way.
-            var StageTable = string.Format("Stage_{0}", conf.PracticeCode);
+            var stageDatabase = string.Format("Stage_{0}", conf.PracticeCode);
 
             // Connect to the SQL Server instance using the master database.
             using (SqlConnection conn = new SqlConnection(string.Format(conf.BulkLoadConnectionStringsqlserver, conf.BulkLoadDatabasePasswordsqlserver, "Master")))
@@ -37,9 +37,9 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                 // The script runs over a connection to master because the staging database may not
                 // exist yet. It only creates the database when it is absent, so running it again
                 // is harmless.
-                var sql = string.Format(SQLScripts.CreateStageDatabase, StageTable);
+                var sql = string.Format(SQLScripts.CreateStageDatabase, stageDatabase);
 
-                LogWriter.Log(string.Format("About to create DynamicDatabase: {0}", StageTable), logSrc, EventLogEntryType.SuccessAudit);
+                LogWriter.Log(string.Format("About to create DynamicDatabase: {0}", stageDatabase), logSrc, EventLogEntryType.SuccessAudit);
                 LogWriter.Log(string.Format("About to create DynamicDatabase using the following script: {0}", sql.ToString()), logSrc, EventLogEntryType.Information);
 
                 using (SqlCommand cmd = new SqlCommand(sql.ToString(), conn))
@@ -50,7 +50,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                     cmd.ExecuteNonQuery();
                 }
             }
-            return StageTable;
+            return stageDatabase;
         }
 
         // Creates a new table in the SQLServer database to hold the CSV data for this file when loading into Staging.
