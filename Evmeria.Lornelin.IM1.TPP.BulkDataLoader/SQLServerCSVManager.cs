@@ -40,9 +40,9 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                 var sql = string.Format(SQLScripts.CreateStageDatabase, stageDatabase);
 
                 LogWriter.Log(string.Format("About to create DynamicDatabase: {0}", stageDatabase), logSrc, EventLogEntryType.SuccessAudit);
-                LogWriter.Log(string.Format("About to create DynamicDatabase using the following script: {0}", sql.ToString()), logSrc, EventLogEntryType.Information);
+                LogWriter.Log(string.Format("About to create DynamicDatabase using the following script: {0}", sql), logSrc, EventLogEntryType.Information);
 
-                using (SqlCommand cmd = new SqlCommand(sql.ToString(), conn))
+                using (SqlCommand cmd = new SqlCommand(sql, conn))
                 {
                     cmd.CommandType = CommandType.Text;
                     conn.Open();
