@@ -120,19 +120,19 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
             LogWriter.Log("Entering Insert", logSrc, EventLogEntryType.Verbose);
             // Replace swaps every "ST" in the name, not just a leading one; e.g. "STAB" becomes
             // "SRAB".
-            string unhideName = tableName.Replace("ST", "SR");
+            string liveTable = tableName.Replace("ST", "SR");
 
             csvManager.LoadStageingTable(report);
-            LogWriter.Log(string.Format("Checking to see if table ({0}) is global.", unhideName), logSrc, EventLogEntryType.Verbose);
-            if (TableIsGlobal(unhideName, dynamicStageDB))
+            LogWriter.Log(string.Format("Checking to see if table ({0}) is global.", liveTable), logSrc, EventLogEntryType.Verbose);
+            if (TableIsGlobal(liveTable, dynamicStageDB))
             {
                 LogWriter.Log("About to execute a GLOBAL Incremental Insert", logSrc, EventLogEntryType.Verbose);
-                this.ExecuteLoad(cnf.DTSXPractices, unhideName, SQLScripts.IncrementalGlobalLoadLiveTableFromStage);
+                this.ExecuteLoad(cnf.DTSXPractices, liveTable, SQLScripts.IncrementalGlobalLoadLiveTableFromStage);
             }
             else
             {
                 LogWriter.Log("About to execute a PRACTICE SPECIFIC Incremental Insert", logSrc, EventLogEntryType.Verbose);
-                this.ExecuteLoad(cnf.DTSXPractices, unhideName, SQLScripts.IncrementalLoadLiveTableFromStage);
+                this.ExecuteLoad(cnf.DTSXPractices, liveTable, SQLScripts.IncrementalLoadLiveTableFromStage);
             }
             // An empty bulkfile selects the update script, and searchFile is recorded as both file
             // and table.
