@@ -200,16 +200,16 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
             {
                 LogWriter.Log("Setting canReport flag", logSrc, EventLogEntryType.Warning);
 
-                var siftCheckCon = new SqlConnection(string.Format(config.BulkLoadConnectionStringsqlserver, config.BulkLoadDatabasePasswordsqlserver, "ACS_" + practice));
+                var practiceCon = new SqlConnection(string.Format(config.BulkLoadConnectionStringsqlserver, config.BulkLoadDatabasePasswordsqlserver, "ACS_" + practice));
                 // The flag written is the inverse of the error state at the time of the call, so
                 // this must run after the loads. A failure sets IsInError and the loop carries on,
                 // so every later practice is written as False.
                 string strSql = string.Format(SQLScripts.SetFlag, practice, !errStatus.IsInError);
-                using (var cmd = new SqlCommand(strSql, siftCheckCon))
+                using (var cmd = new SqlCommand(strSql, practiceCon))
                 {
                     try
                     {
-                        siftCheckCon.Open();
+                        practiceCon.Open();
                         cmd.ExecuteNonQuery();
                         LogWriter.Log(string.Format("Ran {0}", cmd.CommandText), logSrc, EventLogEntryType.Warning);
                     }
@@ -221,7 +221,7 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                     }
                     finally
                     {
-                        siftCheckCon.Close();
+                        practiceCon.Close();
                     }
                 }
             }
@@ -237,13 +237,13 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
             {
                 LogWriter.Log("Getting canReport flag", logSrc, EventLogEntryType.Warning);
 
-                var siftCheckCon = new SqlConnection(string.Format(config.BulkLoadConnectionStringsqlserver, config.BulkLoadDatabasePasswordsqlserver, "ACS_" + practice));
+                var practiceCon = new SqlConnection(string.Format(config.BulkLoadConnectionStringsqlserver, config.BulkLoadDatabasePasswordsqlserver, "ACS_" + practice));
                 string strSql = SQLScripts.GetFlag;
-                using (var cmd = new SqlCommand(strSql, siftCheckCon))
+                using (var cmd = new SqlCommand(strSql, practiceCon))
                 {
                     try
                     {
-                        siftCheckCon.Open();
+                        practiceCon.Open();
                         Object res = cmd.ExecuteScalar();
 
                         // A null or empty result leaves CanReport unchanged.
@@ -260,13 +260,13 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
                     }
                     catch (Exception ex)
                     {
-                        LogWriter.Log(string.Format("GetFlag Eror: Exception {0}" + siftCheckCon, ex.ToString()), logSrc, EventLogEntryType.Critical);
+                        LogWriter.Log(string.Format("GetFlag Eror: Exception {0}" + practiceCon, ex.ToString()), logSrc, EventLogEntryType.Critical);
                         errStatus.IsInError = true;
                         errStatus.CanDataLoad = false;
                     }
                     finally
                     {
-                        siftCheckCon.Close();
+                        practiceCon.Close();
                     }
                 }
             }
