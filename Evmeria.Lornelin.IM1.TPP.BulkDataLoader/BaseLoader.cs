@@ -241,8 +241,8 @@ namespace Evmeria.Lornelin.IM1.TPP.BulkDataLoader
             path = StrategicReportDir + PracticeCode;
             
             LogWriter.Log("Looking for latest files in " + path, logSrc, EventLogEntryType.Information);
-            var manifestFile2 = File.Exists(Path.Combine(path, "SRManifest.csv"));
-            if (manifestFile2)
+            var rootManifestFile = File.Exists(Path.Combine(path, "SRManifest.csv"));
+            if (rootManifestFile)
             {
                 LogWriter.Log("Found folder, looking for SRManifest.csv", logSrc, EventLogEntryType.Information);
                 list.Add(path);
