@@ -297,7 +297,7 @@ namespace Evmeria.Lornelin.IM1.TPP.Control
                 IConfigurationManager svc = new ConfigurationManagerClient();
 
                 string serialisedConfigThatMayOverrideLocal = svc.IsConfigurationValid(md);
-                var remoteConf = (IConfiguration)Deserialise(serialisedConfigThatMayOverrideLocal);
+                var remoteConf = Deserialise(serialisedConfigThatMayOverrideLocal);
 
                 if (!remoteConf.IsCurrent)
                 {
@@ -360,7 +360,7 @@ namespace Evmeria.Lornelin.IM1.TPP.Control
             DataContractSerializer dcSer = new DataContractSerializer(typeof(Configuration), null, int.MaxValue, false, true, null);
             serialisedConfig = (IConfiguration)dcSer.ReadObject(memStr);
 
-            return (serialisedConfig as IConfiguration);
+            return serialisedConfig;
         }
 
         private string GetEncryptedPropertyValue(string key, Configuration conf)
