@@ -353,14 +353,14 @@ namespace Evmeria.Lornelin.IM1.TPP.Control
 
         protected IConfiguration Deserialise(string serialisedConfigObject)
         {
-            IConfiguration serialisedConfig = null;
+            IConfiguration deserialisedConfig = null;
             byte[] b = Encoding.UTF8.GetBytes(serialisedConfigObject);
             MemoryStream memStr = new MemoryStream(b);
 
             DataContractSerializer dcSer = new DataContractSerializer(typeof(Configuration), null, int.MaxValue, false, true, null);
-            serialisedConfig = (IConfiguration)dcSer.ReadObject(memStr);
+            deserialisedConfig = (IConfiguration)dcSer.ReadObject(memStr);
 
-            return serialisedConfig;
+            return deserialisedConfig;
         }
 
         private string GetEncryptedPropertyValue(string key, Configuration conf)
